@@ -1,5 +1,4 @@
 using Il2CppSLZ.Marrow.PuppetMasta;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using MelonLoader;
 using RagdollOnHit;
 using UnityEngine;

@@ -5,7 +5,6 @@ using HarmonyLib;
 using MelonLoader;
 using UnityEngine;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow.PuppetMasta;
 
 namespace RagdollOnHit

@@ -1,0 +1,54 @@
+// Stand-in for BoneLib's BoneMenu, the game's in-headset mod menu: a tree of pages that keeps its
+// elements, so a host can list them and press them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace BoneLib.BoneMenu
+{
+    public class Element
+    {
+        public string ElementName { get; }
+        public Color ElementColor { get; }
+        protected Element(string name, Color color) { ElementName = name; ElementColor = color; }
+    }
+
+    public sealed class BoolElement : Element
+    {
+        public bool Value { get; private set; }
+        private readonly Action<bool> _callback;
+        internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color) { Value = value; _callback = callback; }
+        public void Press(bool value) { Value = value; _callback?.Invoke(value); }
+    }
+
+    public sealed class FunctionElement : Element
+    {
+        private readonly Action _callback;
+        internal FunctionElement(string name, Color color, Action callback) : base(name, color) { _callback = callback; }
+        public void Press() => _callback?.Invoke();
+    }
+
+    public sealed class Page : Element
+    {
+        public static Page Root { get; } = new Page("BoneMenu", Color.white);
+        public List<Element> Elements { get; } = new List<Element>();
+
+        private Page(string name, Color color) : base(name, color) { }
+
+        public bool TryGetChildPage(string name, out Page page)
+        {
+            page = Elements.Find(e => e is Page && e.ElementName == name) as Page;
+            return page != null;
+        }
+
+        public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true) => Add(new Page(name, color));
+        public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) => Add(new BoolElement(name, color, startValue, callback));
+        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, color, callback));
+
+        private T Add<T>(T element) where T : Element
+        {
+            Elements.Add(element);
+            return element;
+        }
+    }
+}
