@@ -20,14 +20,13 @@ namespace Tests
     {
         public static readonly MelonMod[] Mods;
         public static readonly string LoadLog;
-        public static readonly string PrefsPath =
-            Path.Combine(Path.GetTempPath(), "ragdoll-tests-" + Guid.NewGuid().ToString("N"), "MelonPreferences.cfg");
+        public static readonly string PrefsPath = Path.Combine(AppContext.BaseDirectory, "UserData", "MelonPreferences.cfg");
 
         static Game()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(PrefsPath));
             File.WriteAllText(PrefsPath, "[RagdollOnHit_Env]\nEnvMaxLogs = 80\nEnvMinDeltaV = 4.0\nEnvMinRel = 3.0\n\n" +
-                "[EuphoriaLite]\nCfgVersion = 61\nKneeChance = 0.28\nHangSeconds = 10.0\n");
+                "[EuphoriaLite]\nCfgVersion = 60\nKneeChance = 0.28\nHangSeconds = 10.0\n");
             MelonPreferences.FilePath = PrefsPath;
             MelonMod[] mods = null;
             LoadLog = Log(() => mods = new[] { "RagdollOnHit", "EuphoriaLite" }.Select(name =>
