@@ -9,31 +9,30 @@ namespace BoneLib.BoneMenu
     public class Element
     {
         public string ElementName { get; }
-        public Color ElementColor { get; }
-        protected Element(string name, Color color) { ElementName = name; ElementColor = color; }
+        protected Element(string name) { ElementName = name; }
     }
 
     public sealed class BoolElement : Element
     {
         public bool Value { get; private set; }
         private readonly Action<bool> _callback;
-        internal BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color) { Value = value; _callback = callback; }
+        internal BoolElement(string name, bool value, Action<bool> callback) : base(name) { Value = value; _callback = callback; }
         public void Press(bool value) { Value = value; _callback?.Invoke(value); }
     }
 
     public sealed class FunctionElement : Element
     {
         private readonly Action _callback;
-        internal FunctionElement(string name, Color color, Action callback) : base(name, color) { _callback = callback; }
+        internal FunctionElement(string name, Action callback) : base(name) { _callback = callback; }
         public void Press() => _callback?.Invoke();
     }
 
     public sealed class Page : Element
     {
-        public static Page Root { get; } = new Page("BoneMenu", Color.white);
+        public static Page Root { get; } = new Page("BoneMenu");
         public List<Element> Elements { get; } = new List<Element>();
 
-        private Page(string name, Color color) : base(name, color) { }
+        private Page(string name) : base(name) { }
 
         public bool TryGetChildPage(string name, out Page page)
         {
@@ -41,9 +40,9 @@ namespace BoneLib.BoneMenu
             return page != null;
         }
 
-        public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true) => Add(new Page(name, color));
-        public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) => Add(new BoolElement(name, color, startValue, callback));
-        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, color, callback));
+        public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true) => Add(new Page(name));
+        public BoolElement CreateBool(string name, Color color, bool startValue, Action<bool> callback) => Add(new BoolElement(name, startValue, callback));
+        public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, callback));
 
         private T Add<T>(T element) where T : Element
         {

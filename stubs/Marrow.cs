@@ -37,7 +37,7 @@ namespace Il2CppSLZ.Marrow.PuppetMasta
     // canGetUp is on.
     public sealed class BehaviourPuppet : BehaviourBase
     {
-        public enum State { Puppet, Unpinned, GetUp }
+        public enum State { Puppet, Unpinned }
         public State state = State.Puppet;
         public bool canGetUp = true;
     }

@@ -33,14 +33,12 @@ namespace MelonLoader
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string Author { get; }
 
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;
             Version = version;
-            Author = author;
         }
     }
 
@@ -90,15 +88,6 @@ namespace MelonLoader
         public static MelonPreferences_Category GetCategory(string identifier)
         {
             return Categories.Find(c => c.Identifier == identifier);
-        }
-
-        // Reads the file again: every entry takes the value saved for it there.
-        public static void Load()
-        {
-            _saved = null;
-            foreach (var category in Categories)
-                foreach (var entry in category.Entries)
-                    entry.Load();
         }
 
         public static void Save()

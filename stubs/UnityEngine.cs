@@ -45,7 +45,6 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Quaternion
@@ -93,7 +92,6 @@ namespace UnityEngine
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Min(float a, float b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
-        public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
@@ -127,7 +125,6 @@ namespace UnityEngine
         private string _name;
         public virtual string name { get => _name; set => _name = value; }
         public int GetInstanceID() => _id;
-        public override string ToString() => name;
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.Live.SelectMany(g => g.Components.OfType<T>()).ToArray();
@@ -244,12 +241,11 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool isTrigger;
-        public Vector3 center;
         public Vector3 size = new Vector3(1f, 1f, 1f);
 
         public Vector3 ClosestPoint(Vector3 p)
         {
-            Vector3 c = transform.position + center, h = size * 0.5f;
+            Vector3 c = transform.position, h = size * 0.5f;
             return new Vector3(Mathf.Clamp(p.x, c.x - h.x, c.x + h.x), Mathf.Clamp(p.y, c.y - h.y, c.y + h.y),
                 Mathf.Clamp(p.z, c.z - h.z, c.z + h.z));
         }

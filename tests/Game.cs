@@ -62,7 +62,7 @@ namespace Tests
 
         public static string Tick(float seconds) => Log(() =>
         {
-            for (int i = 0; i < Mathf.Max(1, (int)Math.Round(seconds / Time.fixedDeltaTime)); i++)
+            for (int i = 0; i < Math.Max(1, (int)Math.Round(seconds / Time.fixedDeltaTime)); i++)
             {
                 foreach (var mod in Mods) mod.OnFixedUpdate();
                 Physics.Simulate(Time.fixedDeltaTime);
