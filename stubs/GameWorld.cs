@@ -89,7 +89,7 @@ namespace Il2CppSLZ.Marrow
             var body = pm.muscles[muscle].transform;
             var dir = FromPlayer(body.position);
             var thing = new GameObject(other);
-            GameObject.Live.Remove(thing);
+            GameObject.Live.Remove(thing);   // it flies on: nothing of it stays in the world
             var collider = thing.AddComponent<BoxCollider>();
             body.GetComponent<MuscleCollisionBroadcaster>().OnCollisionEnter(
                 new Collision(collider, dir * speed, new ContactPoint(body.position, -dir)));
