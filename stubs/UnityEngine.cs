@@ -76,8 +76,8 @@ namespace UnityEngine
 
     public struct Color
     {
-        public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public float r, g, b;
+        public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; }
         public static Color white => new Color(1f, 1f, 1f);
         public static Color grey => new Color(0.5f, 0.5f, 0.5f);
     }
@@ -164,7 +164,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public override string name { get => gameObject.name; set => gameObject.name = value; }
+        public override string name => gameObject.name;
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
 
         public T GetComponentInParent<T>() where T : Component
