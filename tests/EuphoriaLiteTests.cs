@@ -369,6 +369,9 @@ namespace Tests
             Assert.False(pm.GetComponent<Locomotion>().enabled);   // a light hit keeps the hang
             Hit(pm, 8, 2f);
             Assert.True(pm.GetComponent<Locomotion>().enabled);
+            GameWorld.SetVelocity(pm, new Vector3(0f, -2f, 0f));
+            Tick(0.4f);
+            Assert.True(Locked(pm));   // touching the wall again within 20 s leaves the stagger to fall
 
             Scene(null);
             GameWorld.Wall("Shelf", new Vector3(-0.78f, 1.2f, 3f), new Vector3(0.4f, 0.2f, 0.4f));

@@ -484,12 +484,12 @@ public partial class EuphoriaLiteMod : MelonMod
         }
         catch { return; }
 
+        // Re-arm: the same NPC can't grab again within 20s.
+        try { if (GrabbedAt.Count > 64) GrabbedAt.Clear(); float ga = -100f; if (GrabbedAt.TryGetValue(key, out ga) && (now - ga) < 20f) return; } catch { }
         // GRAB: any running stagger ends the instant the hand latches.
         try { if (fs != null) { GiveBackStun(fs); Staggers.Remove(key); } } catch { }
         // Hangs is wiped whole past 64 entries.
         if (Hangs.Count > 64) Hangs.Clear(); // scene-churn backstop
-        // Re-arm: the same NPC can't grab again within 20s.
-        try { if (GrabbedAt.Count > 64) GrabbedAt.Clear(); float ga = -100f; if (GrabbedAt.TryGetValue(key, out ga) && (now - ga) < 20f) return; } catch { }
         bool left = !(t.MuscleIndex == WristR);
         // Aim 6cm OUT along the face normal so the hand sits at the grip,
         // never inside the surface.

@@ -58,8 +58,9 @@ public partial class EuphoriaLiteMod : MelonMod
             if (pellet)
             {
                 s.ShoveMul *= 0.5f; // pellet shove, gentler
-                s.Pellet = true;
             }
+
+            s.Pellet = pellet;
 
             s.Melee = IsMelee(info.AttackType);
             s.Sharp = s.Melee && MeleeSharp(info.AttackType);

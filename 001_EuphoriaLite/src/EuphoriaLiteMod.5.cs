@@ -453,7 +453,7 @@ namespace EuphoriaLite
                 // writes while they are being applied; claim it for the
                 // clutch plus the stagger so the posture stays readable
                 RagdollApi.HoldMapping(pm,
-                    ClutchDelay.Value + holdSeconds + 0.3f);
+                    c.Until - now + 0.3f);
                 // Only the first clutch is logged.
                 if (!_loggedClutch)
                 {

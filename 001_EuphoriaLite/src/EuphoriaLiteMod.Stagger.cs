@@ -10,9 +10,9 @@ namespace EuphoriaLite
         // (recovered, fell, timed out or the puppet is gone).
         private static bool UpdateStagger(Stagger s, float now)
         {
-            // A destroyed or dead puppet ends the stagger at once; the stun is still handed back
-            // so the limbs are not left stunned.
-            if (s.Pm == null || !s.Pm.isAlive)
+            // A destroyed or dead puppet, or a missing hip or foot body, ends the stagger at once;
+            // the stun is still handed back so the limbs are not left stunned.
+            if (s.Pm == null || !s.Pm.isAlive || s.Hips == null || s.FootL == null || s.FootR == null)
             {
                 GiveBackStun(s);
                 return true;
@@ -129,9 +129,8 @@ namespace EuphoriaLite
                     foreach (int m in LegMusclesR) ScaleMuscle(s.Pm, m, rightLegStrength, recoverRate, loosenRate);
             }
 
-            // s.Hips is dereferenced here without a null check, unlike earlier uses. The peak
-            // forward speed gain over the hit-time speed V0 is only sampled in the first half
-            // second.
+            // The peak forward speed gain over the hit-time speed V0 is only sampled in the first
+            // half second.
             float forwardGain = Vector3.Dot(s.Hips.velocity, s.Dir) - s.V0;
             if (elapsed < 0.5f && forwardGain > s.PeakDv)
                 s.PeakDv = forwardGain;

@@ -86,16 +86,23 @@ namespace RagdollOnHit
                 // One-shot migration of older saved defaults.
                 try
                 {
-                    // This is a one-shot migration of older saved defaults. Any MaxLogs of 80 or
-                    // less becomes 200. A MinDeltaV of exactly 4.0 or a MinRel of exactly 3.0 is
-                    // treated as an old default and lowered, even if it was chosen by hand.
-                    if (MaxLogs.Value <= 80)
-                        MaxLogs.Value = 200;
-                    if (Math.Abs(MinDeltaV.Value - 4.0f) < 0.01f)
-                        MinDeltaV.Value = 2.5f;
-                    if (Math.Abs(MinRel.Value - 3.0f) < 0.01f)
-                        MinRel.Value = 1.5f;
-                    MelonPreferences.Save();
+                    // This is a one-shot migration of older saved defaults: it runs once, while
+                    // EnvDefaultsMigrated is still false. Any MaxLogs of 80 or less becomes 200. A
+                    // MinDeltaV of exactly 4.0 or a MinRel of exactly 3.0 is treated as an old
+                    // default and lowered, even if it was chosen by hand.
+                    var migrated = cat.CreateEntry<bool>("EnvDefaultsMigrated", false,
+                        "Do not edit: older saved env defaults were migrated");
+                    if (!migrated.Value)
+                    {
+                        if (MaxLogs.Value <= 80)
+                            MaxLogs.Value = 200;
+                        if (Math.Abs(MinDeltaV.Value - 4.0f) < 0.01f)
+                            MinDeltaV.Value = 2.5f;
+                        if (Math.Abs(MinRel.Value - 3.0f) < 0.01f)
+                            MinRel.Value = 1.5f;
+                        migrated.Value = true;
+                        MelonPreferences.Save();
+                    }
                 }
                 catch { }
             }
@@ -760,7 +767,7 @@ namespace RagdollOnHit
                         Region = p.Region,
                         Body = p.Body,
                         HitPoint = p.Point,
-                        HasHitPoint = false,
+                        HasHitPoint = p.HasPoint,
                         AttackType = p.Label,
                         Gun = "Env",
                         Direction = p.Dir,
