@@ -41,9 +41,9 @@ namespace EuphoriaLite
                         // Indices 0, 8 and 9 are the hips, chest and head bodies, as the pushes in
                         // this method use them. VelocityChange ignores mass, so the same numbers
                         // move every puppet by the same amount.
-                        if (s.Bodies[0] != null) s.Bodies[0].AddForce(u.Dir * HipsKick.Value * u.HipsM * f, ForceMode.VelocityChange);
-                        if (s.Bodies[8] != null) s.Bodies[8].AddForce(u.Dir * ChestKick.Value * u.ChestM * f, ForceMode.VelocityChange);
-                        if (s.Bodies[9] != null) s.Bodies[9].AddForce(u.Dir * HeadKick.Value * u.HeadM * f, ForceMode.VelocityChange);
+                        if (s.Bodies[RootM] != null) s.Bodies[RootM].AddForce(u.Dir * HipsKick.Value * u.HipsM * f, ForceMode.VelocityChange);
+                        if (s.Bodies[ChestM] != null) s.Bodies[ChestM].AddForce(u.Dir * ChestKick.Value * u.ChestM * f, ForceMode.VelocityChange);
+                        if (s.Bodies[HeadM] != null) s.Bodies[HeadM].AddForce(u.Dir * HeadKick.Value * u.HeadM * f, ForceMode.VelocityChange);
                     }
                     catch { }
                 }
@@ -65,7 +65,7 @@ namespace EuphoriaLite
                     {
                         if (!Staggers.TryGetValue(kv.Key, out var s) || s.Pm == null || !s.Pm.isAlive) continue;
                         float f = u.K * CounterRatio.Value;
-                        if (s.Bodies[0] != null) s.Bodies[0].AddForce(u.Dir * HipsKick.Value * u.HipsM * f, ForceMode.VelocityChange);
+                        if (s.Bodies[RootM] != null) s.Bodies[RootM].AddForce(u.Dir * HipsKick.Value * u.HipsM * f, ForceMode.VelocityChange);
                     }
                     catch { }
                 }
@@ -176,9 +176,9 @@ namespace EuphoriaLite
                             // push each hand 10cm outward from the hips, horizontally
                             try
                             {
-                                // BodyOf(c.Pm, 0) gives the hips. If there is no puppet, the wound
+                                // BodyOf(c.Pm, RootM) gives the hips. If there is no puppet, the wound
                                 // point stands in for it.
-                                Vector3 pel = c.Pm != null ? BodyOf(c.Pm, 0).position : pt;
+                                Vector3 pel = c.Pm != null ? BodyOf(c.Pm, RootM).position : pt;
                                 if (c.LeftHand != null)
                                 {
                                     Vector3 d = c.LeftHand.position - pel;
@@ -345,9 +345,9 @@ namespace EuphoriaLite
                                             // Wound body index: 3 for the left leg, 6 for the
                                             // right leg, 0 for the head, 8 for everything else.
                                             // Foot hits were already excluded by the check above.
-                                            int bi = d.Region == RagdollOnHit.MuscleRegion.LeftLeg ? 3
-                                                : d.Region == RagdollOnHit.MuscleRegion.RightLeg ? 6
-                                                : d.Region == RagdollOnHit.MuscleRegion.Head ? 0 : 8;
+                                            int bi = d.Region == RagdollOnHit.MuscleRegion.LeftLeg ? AnkleL
+                                                : d.Region == RagdollOnHit.MuscleRegion.RightLeg ? AnkleR
+                                                : d.Region == RagdollOnHit.MuscleRegion.Head ? RootM : ChestM;
                                             var mb = d.Bodies != null && bi >= 0 && bi < d.Bodies.Length
                                                 ? d.Bodies[bi] : null;
                                             if (mb != null)
@@ -397,7 +397,7 @@ namespace EuphoriaLite
                             // entries, which keeps it small.
                             if (WatchUp.Count > 64) WatchUp.Clear();
                             float y0 = 0f;
-                            try { if (d.Bodies != null && d.Bodies[0] != null) y0 = d.Bodies[0].position.y; } catch { }
+                            try { if (d.Bodies != null && d.Bodies[RootM] != null) y0 = d.Bodies[RootM].position.y; } catch { }
                             // x holds the hips height at the start of the getup and y holds the
                             // time.
                             WatchUp[kv.Key] = new Vector2(y0, now);
@@ -445,8 +445,8 @@ namespace EuphoriaLite
                             float hipsH = -1f;
                             try
                             {
-                                if (d.Bodies != null && d.Bodies[0] != null && d.Bodies[3] != null)
-                                    hipsH = d.Bodies[0].position.y - d.Bodies[3].position.y;
+                                if (d.Bodies != null && d.Bodies[RootM] != null && d.Bodies[AnkleL] != null)
+                                    hipsH = d.Bodies[RootM].position.y - d.Bodies[AnkleL].position.y;
                             }
                             catch { }
                             MelonLogger.Msg($"Floor truth: master={master:F2} map={map:F2} leg={leg:F2} hipsH={hipsH:F2} clutch={(Clutches.ContainsKey(kv.Key) ? "YES" : "no")} left={Mathf.Max(0f, d.Until - now):F0}s");
@@ -472,9 +472,9 @@ namespace EuphoriaLite
                         // rec is a rate per second taken from the configured recovery time, with a
                         // 0.05 s floor. For example, 0.5 s gives a rate of 2.
                         float rec = 1f / Mathf.Max(0.05f, MuscleRecoverSeconds.Value);
-                        ScaleMuscle(d.Pm, 7, 0.25f, rec, 6f);
-                        ScaleMuscle(d.Pm, 8, 0.25f, rec, 6f);
-                        ScaleMuscle(d.Pm, 9, 0.3f, rec, 6f);
+                        ScaleMuscle(d.Pm, SpineM, 0.25f, rec, 6f);
+                        ScaleMuscle(d.Pm, ChestM, 0.25f, rec, 6f);
+                        ScaleMuscle(d.Pm, HeadM, 0.3f, rec, 6f);
                         // The leg muscles are weakened to 0.15. Together with the low mapping
                         // weights set below, this keeps the body limp and lying down.
                         foreach (int i in LegMusclesL) ScaleMuscle(d.Pm, i, 0.15f, rec, 6f);
@@ -484,7 +484,7 @@ namespace EuphoriaLite
                         foreach (int i in TorsoMuscles) ScaleMapWeight(d.Pm, i, 0.15f, rec, 6f);
                         foreach (int i in ArmMusclesL) ScaleMapWeight(d.Pm, i, 0.15f, rec, 6f);
                         foreach (int i in ArmMusclesR) ScaleMapWeight(d.Pm, i, 0.15f, rec, 6f);
-                        ScaleMapWeight(d.Pm, 9, 0.05f, rec, 6f);
+                        ScaleMapWeight(d.Pm, HeadM, 0.05f, rec, 6f);
                         // clutching arms are softened too
                         try
                         {
@@ -496,11 +496,11 @@ namespace EuphoriaLite
                         }
                         catch { }
                         // hips too high above the feet: knock down again
-                        if (d.Bodies != null && d.Bodies[0] != null && d.Bodies[3] != null && d.Bodies[6] != null)
+                        if (d.Bodies != null && d.Bodies[RootM] != null && d.Bodies[AnkleL] != null && d.Bodies[AnkleR] != null)
                         {
                             // Hips height is measured against the lower of the two feet bodies, 3
                             // and 6.
-                            float hipsUp = d.Bodies[0].position.y - Mathf.Min(d.Bodies[3].position.y, d.Bodies[6].position.y);
+                            float hipsUp = d.Bodies[RootM].position.y - Mathf.Min(d.Bodies[AnkleL].position.y, d.Bodies[AnkleR].position.y);
                             if (logTick && _peakLogs < 10)
                             {
                                 _peakLogs++;
@@ -529,8 +529,8 @@ namespace EuphoriaLite
                         {
                             Rigidbody wristL = d.Bodies[WristL];
                             Rigidbody wristR = d.Bodies[WristR];
-                            Rigidbody footL = d.Bodies[3];
-                            Rigidbody footR = d.Bodies[6];
+                            Rigidbody footL = d.Bodies[AnkleL];
+                            Rigidbody footR = d.Bodies[AnkleR];
                             if (wristL != null && wristR != null && footL != null && footR != null)
                             {
                                 bool clutchedNow = false;
@@ -554,7 +554,7 @@ namespace EuphoriaLite
                                 try { avoid = HeadAvoid.Value; } catch { }
                                 if (avoid)
                                 {
-                                    Rigidbody head = d.Bodies[9];
+                                    Rigidbody head = d.Bodies[HeadM];
                                     // While the head is within 0.45 m of the feet height, it gets
                                     // an upward acceleration of 22 m/s² on every tick.
                                     if (head != null && head.position.y < floorY + 0.45f)
@@ -578,9 +578,9 @@ namespace EuphoriaLite
                             }
                             else if (Enabled.Value && d.Bodies != null)
                             {
-                                int bi = d.Region == RagdollOnHit.MuscleRegion.LeftLeg ? 3
-                                    : d.Region == RagdollOnHit.MuscleRegion.RightLeg ? 6
-                                    : d.Region == RagdollOnHit.MuscleRegion.Head ? 0 : 8;
+                                int bi = d.Region == RagdollOnHit.MuscleRegion.LeftLeg ? AnkleL
+                                    : d.Region == RagdollOnHit.MuscleRegion.RightLeg ? AnkleR
+                                    : d.Region == RagdollOnHit.MuscleRegion.Head ? RootM : ChestM;
                                 var mbN = bi >= 0 && bi < d.Bodies.Length ? d.Bodies[bi] : null;
                                 if (mbN != null)
                                 {
@@ -616,9 +616,9 @@ namespace EuphoriaLite
                             if (p < 0.15f)
                             {
                                 // leg draw: pull both feet up toward the hips
-                                Rigidbody fl = d.Bodies[3];
-                                Rigidbody fr = d.Bodies[6];
-                                Vector3 hips = d.Bodies[0] != null ? d.Bodies[0].position : Vector3.zero;
+                                Rigidbody fl = d.Bodies[AnkleL];
+                                Rigidbody fr = d.Bodies[AnkleR];
+                                Vector3 hips = d.Bodies[RootM] != null ? d.Bodies[RootM].position : Vector3.zero;
                                 if (fl != null)
                                 {
                                     Vector3 tl = hips + Vector3.up * 0.2f - fl.position;
@@ -635,15 +635,15 @@ namespace EuphoriaLite
                             else if (p < 0.5f)
                             {
                                 reg = clutched
-                                    ? (UnityEngine.Random.value < 0.5f ? 3 : 6)
-                                    : (UnityEngine.Random.value < 0.5f ? 8 : 9);
+                                    ? (UnityEngine.Random.value < 0.5f ? AnkleL : AnkleR)
+                                    : (UnityEngine.Random.value < 0.5f ? ChestM : HeadM);
                             }
                             else if (p < 0.8f)
                             {
-                                reg = UnityEngine.Random.value < 0.5f ? 3 : 6;
+                                reg = UnityEngine.Random.value < 0.5f ? AnkleL : AnkleR;
                             }
                             else if (Clutches.TryGetValue(kv.Key, out var cW) && now < cW.Until)
-                                reg = UnityEngine.Random.value < 0.5f ? 8 : 3;
+                                reg = UnityEngine.Random.value < 0.5f ? ChestM : AnkleL;
                             else
                                 reg = UnityEngine.Random.value < 0.5f ? WristL : WristR;
                             var mb = reg >= 0 && reg < d.Bodies.Length ? d.Bodies[reg] : null;
@@ -651,7 +651,7 @@ namespace EuphoriaLite
                             {
                                 // The wrists at indices 12 and 15 get 0.3 of the force, the legs
                                 // 0.35, and everything else 0.6.
-                                float scale = (reg == 12 || reg == 15) ? 0.3f : (reg == 3 || reg == 6) ? 0.35f : 0.6f;
+                                float scale = (reg == WristL || reg == WristR) ? 0.3f : (reg == AnkleL || reg == AnkleR) ? 0.35f : 0.6f;
                                 float ang = UnityEngine.Random.Range(0f, 6.2831855f);
                                 // The direction is a random horizontal angle with an upward part
                                 // of 0.2 to 0.6, and it is normalized before use, so each push
@@ -701,15 +701,15 @@ namespace EuphoriaLite
                         foreach (int i in am) ScaleMapWeight(hg.Pm, i, 0.05f, 12f, 12f);
                         foreach (int i in TorsoMuscles) ScaleMuscle(hg.Pm, i, 0.35f, 12f, 6f);
                         // hold up the chest and hips
-                        Rigidbody cH = hg.Bodies[8];
+                        Rigidbody cH = hg.Bodies[ChestM];
                         if (cH != null) cH.AddForce(Vector3.up * 14f, ForceMode.Acceleration);
-                        Rigidbody pH = hg.Bodies[0];
+                        Rigidbody pH = hg.Bodies[RootM];
                         if (pH != null) pH.AddForce(Vector3.up * 12f, ForceMode.Acceleration);
                         // pull chest and hips below the held point, kept above the feet
                         try
                         {
                             float floorY = -999f;
-                            Rigidbody bL = hg.Bodies[3], bR = hg.Bodies[6];
+                            Rigidbody bL = hg.Bodies[AnkleL], bR = hg.Bodies[AnkleR];
                             if (bL != null && bR != null) floorY = Mathf.Min(bL.position.y, bR.position.y);
                             Vector3 kL = hg.Point + Vector3.down * 0.5f;
                             Vector3 kR = hg.Point + Vector3.down * 1f;

@@ -66,7 +66,7 @@ public partial class EuphoriaLiteMod : MelonMod
             {
                 // KnownNpcs is wiped whole past 64 entries rather than evicted one by one.
                 if (KnownNpcs.Count > 64) KnownNpcs.Clear();
-                KnownNpcs[id] = new NpcWatch { Pm = info.Puppet, Hips = BodyOf(info.Puppet, 0) };
+                KnownNpcs[id] = new NpcWatch { Pm = info.Puppet, Hips = BodyOf(info.Puppet, RootM) };
             }
         }
         catch { }
@@ -80,7 +80,7 @@ public partial class EuphoriaLiteMod : MelonMod
             {
                 if (DeathArch.Value > 0f && info.Body != null)
                 {
-                    var chest = BodyOf(info.Puppet, 8);
+                    var chest = BodyOf(info.Puppet, ChestM);
                     if (chest != null)
                         chest.AddForce((Vector3.up * 0.8f - info.Direction * 0.4f).normalized * DeathArch.Value, ForceMode.VelocityChange);
                     info.Body.AddForce(info.Direction * DeathArch.Value * 0.6f, ForceMode.VelocityChange);
@@ -148,7 +148,7 @@ public partial class EuphoriaLiteMod : MelonMod
         {
             // 17 matches the muscle slots stored in ScaleMap's Original and OriginalMap arrays.
             // NaN marks a slot that was never scaled.
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < MuscleCount; i++)
             {
                 var m = MuscleOf(pm, i); if (m == null) continue;
                 if (!float.IsNaN(sc.Original[i])) m.props.muscleWeight = sc.Original[i];
@@ -450,7 +450,7 @@ public partial class EuphoriaLiteMod : MelonMod
         {
             bodies = BodiesOf(pm);
             if (bodies == null) return;
-            hips = bodies[0];
+            hips = bodies[RootM];
             // Any muscle index other than the right wrist is treated as the left wrist.
             hand = bodies[t.MuscleIndex == WristR ? WristR : WristL];
         }
@@ -474,8 +474,8 @@ public partial class EuphoriaLiteMod : MelonMod
             float hipsY = hips.position.y, handY = hand.position.y;
             // Bodies 3 and 6 are the feet. If either is missing, 999 stands in so the other foot
             // decides; if both are missing, the hand-height checks reject the grab.
-            float groundY = Mathf.Min(bodies[3] != null ? bodies[3].position.y : 999f,
-                                      bodies[6] != null ? bodies[6].position.y : 999f);
+            float groundY = Mathf.Min(bodies[AnkleL] != null ? bodies[AnkleL].position.y : 999f,
+                                      bodies[AnkleR] != null ? bodies[AnkleR].position.y : 999f);
             if (handY < hipsY + 0.35f) { if (_hangRejectLogs < 6) { _hangRejectLogs++; MelonLogger.Msg($"Hang reject npc={key:X8}: geometry (hipsY={hipsY:F2} handY={handY:F2})"); } return; } // hand must be above the hips
             if (handY < groundY + 0.8f) { if (_hangRejectLogs < 6) { _hangRejectLogs++; MelonLogger.Msg($"Hang reject npc={key:X8}: hand near ground (handY={handY:F2} feetY={groundY:F2})"); } return; } // a hand near the feet is on the ground, not on a ledge
             if (hipsY < groundY + 0.4f) { if (_hangRejectLogs < 6) { _hangRejectLogs++; MelonLogger.Msg($"Hang reject npc={key:X8}: body on ground (hipsY={hipsY:F2} feetY={groundY:F2})"); } return; } // body on the ground
@@ -510,7 +510,7 @@ public partial class EuphoriaLiteMod : MelonMod
     {
         try
         {
-            foreach (int fi in new[] { 3, 6 })
+            foreach (int fi in new[] { AnkleL, AnkleR })
             {
                 var fb = bodies != null && fi >= 0 && fi < bodies.Length ? bodies[fi] : null;
                 if (fb == null) continue;
@@ -540,7 +540,7 @@ public partial class EuphoriaLiteMod : MelonMod
     {
         try
         {
-            foreach (int fi in new[] { 0, 8 })
+            foreach (int fi in new[] { RootM, ChestM })
             {
                 var fb = bodies != null && fi >= 0 && fi < bodies.Length ? bodies[fi] : null;
                 if (fb == null) continue;

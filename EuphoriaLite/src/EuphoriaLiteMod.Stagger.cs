@@ -91,9 +91,9 @@ namespace EuphoriaLite
                 headStrength = stiffness;
                 upperRecover = 12f;
             }
-            ScaleMuscle(s.Pm, 7, torsoStrength, upperRecover, loosenRate);
-            ScaleMuscle(s.Pm, 8, torsoStrength, upperRecover, loosenRate);
-            ScaleMuscle(s.Pm, 9, headStrength, upperRecover, loosenRate);
+            ScaleMuscle(s.Pm, SpineM, torsoStrength, upperRecover, loosenRate);
+            ScaleMuscle(s.Pm, ChestM, torsoStrength, upperRecover, loosenRate);
+            ScaleMuscle(s.Pm, HeadM, headStrength, upperRecover, loosenRate);
             ScaleMuscle(s.Pm, JawM, headStrength, upperRecover, loosenRate);
             if (whiplash)
             {
@@ -296,7 +296,7 @@ namespace EuphoriaLite
                                 // Maps the hit region to the body index to clutch. As used
                                 // elsewhere in this method, 3 and 6 are taken as the feet side, 0
                                 // the hips and 8 the chest.
-                                int muscle = s.Region == MuscleRegion.LeftLeg ? 3 : s.Region == MuscleRegion.RightLeg ? 6 : s.Region == MuscleRegion.Hips ? 0 : 8;
+                                int muscle = s.Region == MuscleRegion.LeftLeg ? AnkleL : s.Region == MuscleRegion.RightLeg ? AnkleR : s.Region == MuscleRegion.Hips ? RootM : ChestM;
                                 Rigidbody body = s.Bodies != null && muscle >= 0 && muscle < s.Bodies.Length ? s.Bodies[muscle] : null;
                                 if (body != null)
                                 {
@@ -445,19 +445,19 @@ namespace EuphoriaLite
 
             // Index 8 is treated as the chest and 9 as the head throughout this method. The array
             // is indexed without checking its length.
-            if (s.Bodies[8] != null)
+            if (s.Bodies[ChestM] != null)
             {
                 Vector3 lift = Vector3.up * TorsoLift.Value;
                 if (ForwardBend.Value > 0f)
                     lift += s.Dir * ForwardBend.Value * 0.3f + Vector3.down * ForwardBend.Value * 0.1f;
-                s.Bodies[8].AddForce(lift, ForceMode.Acceleration);
+                s.Bodies[ChestM].AddForce(lift, ForceMode.Acceleration);
                 try
                 {
                     // Early in the stagger, keep the chest from folding onto the hips.
-                    if (s.Hips != null && elapsed < 0.9f && s.Bodies[8].position.y - s.Hips.position.y < 0.38f)
+                    if (s.Hips != null && elapsed < 0.9f && s.Bodies[ChestM].position.y - s.Hips.position.y < 0.38f)
                     {
-                        s.Bodies[8].AddForce(Vector3.up * 22f, ForceMode.Acceleration);
-                        Rigidbody headBody = s.Bodies[9];
+                        s.Bodies[ChestM].AddForce(Vector3.up * 22f, ForceMode.Acceleration);
+                        Rigidbody headBody = s.Bodies[HeadM];
                         if (headBody != null)
                             headBody.AddForce(Vector3.up * 6f, ForceMode.Acceleration);
                     }
@@ -475,12 +475,12 @@ namespace EuphoriaLite
                 s.Hips.AddForce(side * sway, ForceMode.Acceleration);
             }
 
-            if (OrientToFall.Value > 0f && s.Bodies[8] != null)
+            if (OrientToFall.Value > 0f && s.Bodies[ChestM] != null)
             {
                 Vector3 travel = s.Hips != null ? s.Hips.velocity : comVelocity;
                 travel.y = 0f;
                 if (travel.sqrMagnitude > 1f)
-                    s.Bodies[8].AddForce(travel.normalized * OrientToFall.Value, ForceMode.Acceleration);
+                    s.Bodies[ChestM].AddForce(travel.normalized * OrientToFall.Value, ForceMode.Acceleration);
             }
 
             bool lookAtWound = false;
@@ -491,7 +491,7 @@ namespace EuphoriaLite
             catch { }
             if (lookAtWound)
             {
-                Rigidbody headBody = s.Bodies[9];
+                Rigidbody headBody = s.Bodies[HeadM];
                 if (headBody != null)
                 {
                     try
@@ -638,7 +638,7 @@ namespace EuphoriaLite
                 try { avoidHead = HeadAvoid.Value; } catch { }
                 if (avoidHead && s.Bracing)
                 {
-                    Rigidbody headBody = s.Bodies[9];
+                    Rigidbody headBody = s.Bodies[HeadM];
                     if (headBody != null)
                     {
                         try

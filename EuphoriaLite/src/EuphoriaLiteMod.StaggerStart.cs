@@ -138,7 +138,7 @@ public partial class EuphoriaLiteMod : MelonMod
 
         // Muscle 0 is read as the hips and 3 and 6 as the feet; without all three the stagger
         // cannot measure height or lean, so the hit is ignored.
-        Rigidbody hips = bodies[0], footL = bodies[3], footR = bodies[6];
+        Rigidbody hips = bodies[RootM], footL = bodies[AnkleL], footR = bodies[AnkleR];
         if (hips == null || footL == null || footR == null)
         {
             return;
@@ -447,19 +447,19 @@ public partial class EuphoriaLiteMod : MelonMod
                 return;
 
             // Indices 0 and 7 push mostly the hips and give a strong shove.
-            case 0:
-            case 7:
+            case RootM:
+            case SpineM:
                 hipsM = 1.3f; chestM = 0.6f; headM = 0.35f; shoveM = 0.8f;
                 return;
 
             // chest (8): the chest snaps back
-            case 8:
+            case ChestM:
                 hipsM = 0.3f; chestM = 1.25f; headM = 0.9f; shoveM = 0.3f;
                 return;
 
             // head (9) and jaw (16): head whips back
-            case 9:
-            case 16:
+            case HeadM:
+            case JawM:
                 hipsM = 0.35f; chestM = 0.7f; headM = 1.5f; shoveM = 0.35f;
                 return;
 
@@ -514,27 +514,27 @@ public partial class EuphoriaLiteMod : MelonMod
             head += (shared - head) * pivot;
         }
 
-        if (s.Bodies[0] != null)
+        if (s.Bodies[RootM] != null)
         {
-            s.Bodies[0].AddForce(s.Dir * hips * kick, ForceMode.Impulse);
+            s.Bodies[RootM].AddForce(s.Dir * hips * kick, ForceMode.Impulse);
         }
 
-        if (s.Bodies[8] != null)
+        if (s.Bodies[ChestM] != null)
         {
-            s.Bodies[8].AddForce(s.Dir * chest * kick, ForceMode.Impulse);
+            s.Bodies[ChestM].AddForce(s.Dir * chest * kick, ForceMode.Impulse);
         }
 
-        if (s.Bodies[9] != null)
+        if (s.Bodies[HeadM] != null)
         {
-            s.Bodies[9].AddForce(s.Dir * head * kick, ForceMode.Impulse);
+            s.Bodies[HeadM].AddForce(s.Dir * head * kick, ForceMode.Impulse);
         }
 
         // shotgun pellets: extra upward lift in the chest
-        if (s.Pellet && s.Bodies[8] != null)
+        if (s.Pellet && s.Bodies[ChestM] != null)
         {
             // Lift is added in the same impulse step as the kick and scales with the same kick
             // factor.
-            s.Bodies[8].AddForce(Vector3.up * 1.2f * kick, ForceMode.Impulse);
+            s.Bodies[ChestM].AddForce(Vector3.up * 1.2f * kick, ForceMode.Impulse);
         }
 
         // a hit hand also flicks towards the shot
@@ -553,13 +553,13 @@ public partial class EuphoriaLiteMod : MelonMod
 
         // spin torque: at most one burst on the hips per 120ms window
         float spinFactor = s.Region == MuscleRegion.Torso || s.Region == MuscleRegion.Head ? 0.5f : 1f; // upper hits: gentler
-        if (s.Bodies[0] != null && Mathf.Abs(s.Spin) > 0.05f)
+        if (s.Bodies[RootM] != null && Mathf.Abs(s.Spin) > 0.05f)
         {
             float now = UnityEngine.Time.time;
             // Several kicks inside 120 ms, such as a pellet spread, add at most one torque burst.
             if (now >= s.SpinUntil)
             {
-                s.Bodies[0].AddTorque(Vector3.up * s.Spin * spinFactor, ForceMode.Impulse);
+                s.Bodies[RootM].AddTorque(Vector3.up * s.Spin * spinFactor, ForceMode.Impulse);
                 s.SpinUntil = now + 0.12f; // 120ms between bursts
             }
         }
@@ -583,17 +583,17 @@ public partial class EuphoriaLiteMod : MelonMod
             switch (s.Region)
             {
                 case MuscleRegion.LegLeft:
-                    if (s.Bodies[3] != null)
+                    if (s.Bodies[AnkleL] != null)
                     {
-                        s.Bodies[3].AddForce((-left + Vector3.down * 0.7f).normalized * LimbKick.Value * kick,
+                        s.Bodies[AnkleL].AddForce((-left + Vector3.down * 0.7f).normalized * LimbKick.Value * kick,
                             ForceMode.Impulse);
                     }
 
                     break;
                 case MuscleRegion.LegRight:
-                    if (s.Bodies[6] != null)
+                    if (s.Bodies[AnkleR] != null)
                     {
-                        s.Bodies[6].AddForce((left + Vector3.down * 0.7f).normalized * LimbKick.Value * kick,
+                        s.Bodies[AnkleR].AddForce((left + Vector3.down * 0.7f).normalized * LimbKick.Value * kick,
                             ForceMode.Impulse);
                     }
 
@@ -622,7 +622,7 @@ public partial class EuphoriaLiteMod : MelonMod
         // angular damping after the kick: hips and chest keep 55%, head 70%, arms untouched
         try
         {
-            Rigidbody hb = s.Bodies[0];
+            Rigidbody hb = s.Bodies[RootM];
             if (hb != null)
             {
                 // Cuts the spin left after the torque burst, so the turn settles instead of
@@ -630,13 +630,13 @@ public partial class EuphoriaLiteMod : MelonMod
                 hb.angularVelocity *= 0.55f;
             }
 
-            Rigidbody cb = s.Bodies[8];
+            Rigidbody cb = s.Bodies[ChestM];
             if (cb != null)
             {
                 cb.angularVelocity *= 0.55f;
             }
 
-            Rigidbody hd = s.Bodies[9];
+            Rigidbody hd = s.Bodies[HeadM];
             if (hd != null)
             {
                 hd.angularVelocity *= 0.7f;
@@ -721,7 +721,7 @@ public partial class EuphoriaLiteMod : MelonMod
 
         // Index 7 is weakened together with the chest, head and jaw, so the whole upper body goes
         // loose at once.
-        ScaleMuscle(pm, 7, 0.25f, 1f, 25f);
+        ScaleMuscle(pm, SpineM, 0.25f, 1f, 25f);
         ScaleMuscle(pm, ChestM, 0.25f, 1f, 25f);
         ScaleMuscle(pm, HeadM, 0.25f, 1f, 25f);
         ScaleMuscle(pm, JawM, 0.25f, 1f, 25f);
@@ -737,7 +737,7 @@ public partial class EuphoriaLiteMod : MelonMod
             return;
         }
 
-        Rigidbody hips = BodyOf(pm, 0);
+        Rigidbody hips = BodyOf(pm, RootM);
         Rigidbody wristL = BodyOf(pm, WristL);
         Rigidbody wristR = BodyOf(pm, WristR);
         if (hips == null)

@@ -15,7 +15,7 @@ namespace EuphoriaLite
         private static readonly int[] LegMusclesR = { 4, 5, 6 };
         private static readonly int[] ArmMusclesL = { 10, 11, 12 };
         private static readonly int[] ArmMusclesR = { 13, 14, 15 };
-        private static readonly int[] TorsoMuscles = { 7, 8, 9, 16 };
+        private static readonly int[] TorsoMuscles = { SpineM, ChestM, HeadM, JawM };
 
         private static readonly Dictionary<int, Hang> Hangs = new Dictionary<int, Hang>();
         private static readonly Dictionary<int, float> GrabbedAt = new Dictionary<int, float>();
@@ -176,7 +176,7 @@ namespace EuphoriaLite
                 try { if (w.Pm != null && RagdollApi.IsExcluded(w.Pm)) { Finished.Add(kv.Key); continue; } } catch { }
                 // The hips body is looked up lazily and cached. If it can't be found yet, the NPC
                 // is retried on a later frame.
-                if (w.Hips == null) { try { w.Hips = BodyOf(w.Pm, 0); } catch { } if (w.Hips == null) continue; }
+                if (w.Hips == null) { try { w.Hips = BodyOf(w.Pm, RootM); } catch { } if (w.Hips == null) continue; }
                 Vector3 hv; try { hv = w.Hips.velocity; } catch { continue; }
                 float vy = hv.y;
                 float sp = new Vector2(hv.x, hv.z).magnitude;
@@ -191,7 +191,7 @@ namespace EuphoriaLite
                         // only when the hips, seen from above, are well outside the line between
                         // them. With FallDistance at 1, the hips must be more than 0.6 m off that
                         // segment.
-                        Rigidbody foot = BodyOf(w.Pm, 3), other = BodyOf(w.Pm, 6);
+                        Rigidbody foot = BodyOf(w.Pm, AnkleL), other = BodyOf(w.Pm, AnkleR);
                         if (foot != null && other != null)
                             trip = DistPointSegment(new Vector2(w.Hips.position.x, w.Hips.position.z),
                                 new Vector2(foot.position.x, foot.position.z),
@@ -254,7 +254,7 @@ namespace EuphoriaLite
                             }
                             else
                             {
-                                try { if (nw.Hips == null) nw.Hips = BodyOf(nw.Pm, 0); } catch { }
+                                try { if (nw.Hips == null) nw.Hips = BodyOf(nw.Pm, RootM); } catch { }
                                 if (nw.Hips != null)
                                 {
                                     // Example: landing at hips y=0.30 and now reading 0.70 gives
@@ -419,7 +419,7 @@ namespace EuphoriaLite
                 // Each is only filled when still null, so repeated calls are cheap.
                 if (c.LeftElbow == null) c.LeftElbow = BodyOf(c.Pm, 11);
                 if (c.RightElbow == null) c.RightElbow = BodyOf(c.Pm, 14);
-                if (c.HeadBody == null) c.HeadBody = BodyOf(c.Pm, 9);
+                if (c.HeadBody == null) c.HeadBody = BodyOf(c.Pm, HeadM);
             }
             catch { }
         }
@@ -651,7 +651,7 @@ namespace EuphoriaLite
                         // This is a one-off diagnostic, four times at most, on the chest muscle
                         // (index 8). It compares last frame's written value with what the game
                         // reports now.
-                        if (_propLogs < 4 && idx == 8 && !float.IsNaN(s.LastSet[idx]) && s.Target[idx] < 0.99f)
+                        if (_propLogs < 4 && idx == ChestM && !float.IsNaN(s.LastSet[idx]) && s.Target[idx] < 0.99f)
                         {
                             _propLogs++;
                             float rd = (float)m.props.muscleWeight;

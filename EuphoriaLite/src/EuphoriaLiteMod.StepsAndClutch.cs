@@ -208,7 +208,7 @@ namespace EuphoriaLite
             // Everything from here on writes to the puppet, so a missing or dead puppet only gets
             // the animation and AI handback above.
             if (s.Pm == null || !s.Pm.isAlive) return;
-            foreach (int m in new[] { 7, 8, 9, JawM })
+            foreach (int m in new[] { SpineM, ChestM, HeadM, JawM })
                 ReleaseMuscle(s.Pm, m);
             foreach (int m in ArmMusclesL) ReleaseMuscle(s.Pm, m);
             foreach (int m in ArmMusclesR) ReleaseMuscle(s.Pm, m);
@@ -424,7 +424,7 @@ namespace EuphoriaLite
                     RightHand = hasRight ? BodyOf(pm, WristR) : null,
                     LeftElbow = hasLeft ? BodyOf(pm, 11) : null,
                     RightElbow = hasRight ? BodyOf(pm, 14) : null,
-                    HeadBody = BodyOf(pm, 9),
+                    HeadBody = BodyOf(pm, HeadM),
                     OffsetL = -fwd.normalized * 0.05f,
                     OffsetR = fwd.normalized * 0.05f,
                     StartedAt = now,
