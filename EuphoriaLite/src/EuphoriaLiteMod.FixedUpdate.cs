@@ -108,8 +108,8 @@ namespace EuphoriaLite
                     // hand strength follows the grip
                     if (c.Health != null)
                     {
-                        if (c.LeftHand != null) RagdollOnHit.RagdollApi.SetLimbStun(c.Health, RagdollOnHit.MuscleRegion.LeftHand, hold);
-                        if (c.RightHand != null) RagdollOnHit.RagdollApi.SetLimbStun(c.Health, RagdollOnHit.MuscleRegion.RightHand, hold);
+                        if (c.LeftHand != null) RagdollOnHit.RagdollApi.SetLimbStun(c.Health, RagdollOnHit.MuscleRegion.ArmL, hold);
+                        if (c.RightHand != null) RagdollOnHit.RagdollApi.SetLimbStun(c.Health, RagdollOnHit.MuscleRegion.ArmR, hold);
                     }
                     // keep the mapping held while downed
                     if (DownedMap.TryGetValue(kv.Key, out var dwn) && dwn.Bodies != null && now < dwn.Until)
@@ -345,8 +345,8 @@ namespace EuphoriaLite
                                             // Wound body index: 3 for the left leg, 6 for the
                                             // right leg, 0 for the head, 8 for everything else.
                                             // Foot hits were already excluded by the check above.
-                                            int bi = d.Region == RagdollOnHit.MuscleRegion.LeftLeg ? AnkleL
-                                                : d.Region == RagdollOnHit.MuscleRegion.RightLeg ? AnkleR
+                                            int bi = d.Region == RagdollOnHit.MuscleRegion.LegL ? AnkleL
+                                                : d.Region == RagdollOnHit.MuscleRegion.LegR ? AnkleR
                                                 : d.Region == RagdollOnHit.MuscleRegion.Head ? RootM : ChestM;
                                             var mb = d.Bodies != null && bi >= 0 && bi < d.Bodies.Length
                                                 ? d.Bodies[bi] : null;
@@ -578,8 +578,8 @@ namespace EuphoriaLite
                             }
                             else if (Enabled.Value && d.Bodies != null)
                             {
-                                int bi = d.Region == RagdollOnHit.MuscleRegion.LeftLeg ? AnkleL
-                                    : d.Region == RagdollOnHit.MuscleRegion.RightLeg ? AnkleR
+                                int bi = d.Region == RagdollOnHit.MuscleRegion.LegL ? AnkleL
+                                    : d.Region == RagdollOnHit.MuscleRegion.LegR ? AnkleR
                                     : d.Region == RagdollOnHit.MuscleRegion.Head ? RootM : ChestM;
                                 var mbN = bi >= 0 && bi < d.Bodies.Length ? d.Bodies[bi] : null;
                                 if (mbN != null)

@@ -251,7 +251,7 @@ public partial class EuphoriaLiteMod : MelonMod
         {
             // GUT-SHOT -> KNEES: a torso hit may turn the fall into a long
             // kneeling stagger instead.
-            if ((info.Region == MuscleRegion.Gut || info.Region == MuscleRegion.Chest) && KneeChance.Value > 0f && UnityEngine.Random.value < KneeChance.Value)
+            if (info.Region == MuscleRegion.Torso && KneeChance.Value > 0f && UnityEngine.Random.value < KneeChance.Value)
             {
                 // The knee crouch leaves the meter at 55% of the fall threshold, so a few more
                 // hits in quick succession tip it into a real fall.
@@ -405,10 +405,10 @@ public partial class EuphoriaLiteMod : MelonMod
         // the meter.
         float dmg = info.Damage > 0f ? info.Damage : 0.9f;
         float bias =
-            info.Region == MuscleRegion.Pelvis ? 1.30f :
+            info.Region == MuscleRegion.Hips ? 1.30f :
             info.Region == MuscleRegion.ArmL || info.Region == MuscleRegion.ArmR ? 0.50f :
             info.Region == MuscleRegion.LegL || info.Region == MuscleRegion.LegR ? 1.10f :
-            info.Region == MuscleRegion.Chest || info.Region == MuscleRegion.Gut ? 0.85f : 1f;
+            info.Region == MuscleRegion.Torso ? 0.85f : 1f;
         float v = dmg * bias;
         if (VarietyEnabled.Value) v *= UnityEngine.Random.Range(0.85f, 1.2f);
         // Environment impacts take precedence over melee, and melee over guns. Unlike VolMul, this

@@ -69,8 +69,8 @@ namespace EuphoriaLite
                 // clutch gives UpperBodyStun, otherwise 0.45. Bracing takes over the arms later in
                 // this method instead.
                 float armStun = whiplash ? 1f : clutching ? UpperBodyStun.Value : 0.45f;
-                RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.LeftArm, armStun);
-                RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.RightArm, armStun);
+                RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.ArmL, armStun);
+                RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.ArmR, armStun);
             }
 
             float loosenRate = 1f / Mathf.Max(0.05f, MuscleLoosenSeconds.Value);
@@ -110,8 +110,8 @@ namespace EuphoriaLite
 
             // Legs tire a little with every step taken.
             float fatigue = Mathf.Max(0.6f, 1f - Mathf.Max(0, s.Steps) * 0.04f);
-            float leftLegStrength = (s.Region == MuscleRegion.LeftLeg ? LegHitStrength.Value : LegStrength.Value) * fatigue;
-            float rightLegStrength = (s.Region == MuscleRegion.RightLeg ? LegHitStrength.Value : LegStrength.Value) * fatigue;
+            float leftLegStrength = (s.Region == MuscleRegion.LegL ? LegHitStrength.Value : LegStrength.Value) * fatigue;
+            float rightLegStrength = (s.Region == MuscleRegion.LegR ? LegHitStrength.Value : LegStrength.Value) * fatigue;
             // With WalkThrough on, only the hit leg is weakened. Leg mapping is left as it is, and
             // so are the hip assist and sway below, so the character keeps walking.
             if (!WalkThrough.Value)
@@ -123,9 +123,9 @@ namespace EuphoriaLite
             }
             else
             {
-                if (s.Region == MuscleRegion.LeftLeg)
+                if (s.Region == MuscleRegion.LegL)
                     foreach (int m in LegMusclesL) ScaleMuscle(s.Pm, m, leftLegStrength, recoverRate, loosenRate);
-                if (s.Region == MuscleRegion.RightLeg)
+                if (s.Region == MuscleRegion.LegR)
                     foreach (int m in LegMusclesR) ScaleMuscle(s.Pm, m, rightLegStrength, recoverRate, loosenRate);
             }
 
@@ -296,7 +296,7 @@ namespace EuphoriaLite
                                 // Maps the hit region to the body index to clutch. As used
                                 // elsewhere in this method, 3 and 6 are taken as the feet side, 0
                                 // the hips and 8 the chest.
-                                int muscle = s.Region == MuscleRegion.LeftLeg ? AnkleL : s.Region == MuscleRegion.RightLeg ? AnkleR : s.Region == MuscleRegion.Hips ? RootM : ChestM;
+                                int muscle = s.Region == MuscleRegion.LegL ? AnkleL : s.Region == MuscleRegion.LegR ? AnkleR : s.Region == MuscleRegion.Hips ? RootM : ChestM;
                                 Rigidbody body = s.Bodies != null && muscle >= 0 && muscle < s.Bodies.Length ? s.Bodies[muscle] : null;
                                 if (body != null)
                                 {
@@ -520,7 +520,7 @@ namespace EuphoriaLite
 
             if (!WalkThrough.Value && s.Hips != null && LimpSway.Value > 0f)
             {
-                if (s.Region == MuscleRegion.LeftLeg || s.Region == MuscleRegion.RightLeg)
+                if (s.Region == MuscleRegion.LegL || s.Region == MuscleRegion.LegR)
                 {
                     Vector3 side = Vector3.Cross(Vector3.up, s.Dir);
                     if (side.sqrMagnitude < 0.0001f)
@@ -576,8 +576,8 @@ namespace EuphoriaLite
                 {
                     try
                     {
-                        RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.LeftArm, 0.45f);
-                        RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.RightArm, 0.45f);
+                        RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.ArmL, 0.45f);
+                        RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.ArmR, 0.45f);
                     }
                     catch { }
                 }
@@ -596,9 +596,9 @@ namespace EuphoriaLite
                     if (s.Bracing)
                         armsClutching = false;
                     if (!armsClutching)
-                        RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.LeftArm, 0.85f);
+                        RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.ArmL, 0.85f);
                     if (!armsClutching)
-                        RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.RightArm, 0.85f);
+                        RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.ArmR, 0.85f);
 
                     if (BraceForce.Value > 0f && s.Hips != null && !armsClutching)
                     {

@@ -301,8 +301,8 @@ public partial class EuphoriaLiteMod : MelonMod
         {
             // The arm stun values are saved before SnapUpperBody sets them to 0 further down, so
             // they can be put back later.
-            s.OrigArmL = RagdollApi.GetLimbStun(info.Health, MuscleRegion.ArmLeft);
-            s.OrigArmR = RagdollApi.GetLimbStun(info.Health, MuscleRegion.ArmRight);
+            s.OrigArmL = RagdollApi.GetLimbStun(info.Health, MuscleRegion.ArmL);
+            s.OrigArmR = RagdollApi.GetLimbStun(info.Health, MuscleRegion.ArmR);
         }
 
         // The entry is stored before the thaw handover and the kick, so later code in this method
@@ -470,7 +470,7 @@ public partial class EuphoriaLiteMod : MelonMod
         }
 
         // no mapped index: region fallback
-        if (region == MuscleRegion.ArmLeft || region == MuscleRegion.ArmRight)
+        if (region == MuscleRegion.ArmL || region == MuscleRegion.ArmR)
         {
             hipsM = 0.25f; chestM = 0.4f; headM = 0.25f; shoveM = 0.25f;
             return;
@@ -582,7 +582,7 @@ public partial class EuphoriaLiteMod : MelonMod
 
             switch (s.Region)
             {
-                case MuscleRegion.LegLeft:
+                case MuscleRegion.LegL:
                     if (s.Bodies[AnkleL] != null)
                     {
                         s.Bodies[AnkleL].AddForce((-left + Vector3.down * 0.7f).normalized * LimbKick.Value * kick,
@@ -590,7 +590,7 @@ public partial class EuphoriaLiteMod : MelonMod
                     }
 
                     break;
-                case MuscleRegion.LegRight:
+                case MuscleRegion.LegR:
                     if (s.Bodies[AnkleR] != null)
                     {
                         s.Bodies[AnkleR].AddForce((left + Vector3.down * 0.7f).normalized * LimbKick.Value * kick,
@@ -598,7 +598,7 @@ public partial class EuphoriaLiteMod : MelonMod
                     }
 
                     break;
-                case MuscleRegion.ArmLeft:
+                case MuscleRegion.ArmL:
                     if (s.Bodies[WristL] != null)
                     {
                         s.Bodies[WristL]
@@ -607,7 +607,7 @@ public partial class EuphoriaLiteMod : MelonMod
                     }
 
                     break;
-                case MuscleRegion.ArmRight:
+                case MuscleRegion.ArmR:
                     if (s.Bodies[WristR] != null)
                     {
                         s.Bodies[WristR]
@@ -715,8 +715,8 @@ public partial class EuphoriaLiteMod : MelonMod
     {
         if (health != null)
         {
-            RagdollApi.SetLimbStun(health, MuscleRegion.ArmLeft, 0f);
-            RagdollApi.SetLimbStun(health, MuscleRegion.ArmRight, 0f);
+            RagdollApi.SetLimbStun(health, MuscleRegion.ArmL, 0f);
+            RagdollApi.SetLimbStun(health, MuscleRegion.ArmR, 0f);
         }
 
         // Index 7 is weakened together with the chest, head and jaw, so the whole upper body goes

@@ -603,8 +603,8 @@ namespace EuphoriaLite
         private static float StanceGrip(Stagger s, bool stanceIsLeft)
         {
             float g;
-            if (stanceIsLeft && s.Region == MuscleRegion.LeftLeg) g = 0.6f;
-            else if (!stanceIsLeft && s.Region == MuscleRegion.RightLeg) g = 0.6f;
+            if (stanceIsLeft && s.Region == MuscleRegion.LegL) g = 0.6f;
+            else if (!stanceIsLeft && s.Region == MuscleRegion.LegR) g = 0.6f;
             else g = 1f;
             // The hold loses 0.04 per step and is floored at 0.6. Example: 5 steps on a shot
             // stance leg gives 0.6 × 0.8 = 0.48. From 10 steps on, the step factor stays at 0.6.

@@ -226,9 +226,9 @@ namespace EuphoriaLite
             {
                 // Arm stun goes back to whichever is lower, the level recorded at the start or
                 // RecoverStun, so this never raises stun above its recorded value.
-                RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.LeftArm,
+                RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.ArmL,
                     Mathf.Min(s.OrigArmL, RecoverStun.Value));
-                RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.RightArm,
+                RagdollApi.SetLimbStunLevel(s.Health, MuscleRegion.ArmR,
                     Mathf.Min(s.OrigArmR, RecoverStun.Value));
             }
             if (s.Swinging)
