@@ -34,10 +34,10 @@ namespace EuphoriaLite
                     try
                     {
                         if (!Staggers.TryGetValue(kv.Key, out var s) || s.Pm == null || !s.Pm.isAlive) continue;
-                        // The push scales with the stored strength K times the configured ratio.
-                        // For example, K = 0.5 with a ratio of 0.4 gives each body 0.2 of its
+                        // The push scales with the stored Kick times the configured ratio.
+                        // For example, a Kick of 0.5 with a ratio of 0.4 gives each body 0.2 of its
                         // usual kick.
-                        float f = u.K * UnSnapRatio.Value;
+                        float f = u.Kick * UnSnapRatio.Value;
                         // Indices 0, 8 and 9 are the hips, chest and head bodies, as the pushes in
                         // this method use them. VelocityChange ignores mass, so the same numbers
                         // move every puppet by the same amount.
@@ -64,7 +64,7 @@ namespace EuphoriaLite
                     try
                     {
                         if (!Staggers.TryGetValue(kv.Key, out var s) || s.Pm == null || !s.Pm.isAlive) continue;
-                        float f = u.K * CounterRatio.Value;
+                        float f = u.Kick * CounterRatio.Value;
                         if (s.Bodies[RootM] != null) s.Bodies[RootM].AddForce(u.Dir * HipsKick.Value * u.HipsM * f, ForceMode.VelocityChange);
                     }
                     catch { }
@@ -178,10 +178,10 @@ namespace EuphoriaLite
                             {
                                 // BodyOf(c.Pm, RootM) gives the hips. If there is no puppet, the wound
                                 // point stands in for it.
-                                Vector3 pel = c.Pm != null ? BodyOf(c.Pm, RootM).position : pt;
+                                Vector3 hips = c.Pm != null ? BodyOf(c.Pm, RootM).position : pt;
                                 if (c.LeftHand != null)
                                 {
-                                    Vector3 d = c.LeftHand.position - pel;
+                                    Vector3 d = c.LeftHand.position - hips;
                                     d.y = 0f;
                                     // The 0.1 m outward push is skipped when the hand is within
                                     // 0.1 m of the hips horizontally, because its direction would
@@ -190,7 +190,7 @@ namespace EuphoriaLite
                                 }
                                 if (c.RightHand != null)
                                 {
-                                    Vector3 d = c.RightHand.position - pel;
+                                    Vector3 d = c.RightHand.position - hips;
                                     d.y = 0f;
                                     if (d.sqrMagnitude > 0.01f) tgtR += d.normalized * 0.1f;
                                 }
@@ -608,7 +608,7 @@ namespace EuphoriaLite
                             bool clutched = false;
                             try { clutched = Clutches.TryGetValue(kv.Key, out var cU) && now < cU.Until; }
                             catch { }
-                            int reg = -1;
+                            int muscle = -1;
                             float p = UnityEngine.Random.value;
                             // Chances per writhe: 15% draw both legs up, 35% move the chest or
                             // head (the legs if clutching), 30% move the legs, 20% move a chest or
@@ -634,24 +634,24 @@ namespace EuphoriaLite
                             }
                             else if (p < 0.5f)
                             {
-                                reg = clutched
+                                muscle = clutched
                                     ? (UnityEngine.Random.value < 0.5f ? AnkleL : AnkleR)
                                     : (UnityEngine.Random.value < 0.5f ? ChestM : HeadM);
                             }
                             else if (p < 0.8f)
                             {
-                                reg = UnityEngine.Random.value < 0.5f ? AnkleL : AnkleR;
+                                muscle = UnityEngine.Random.value < 0.5f ? AnkleL : AnkleR;
                             }
                             else if (Clutches.TryGetValue(kv.Key, out var cW) && now < cW.Until)
-                                reg = UnityEngine.Random.value < 0.5f ? ChestM : AnkleL;
+                                muscle = UnityEngine.Random.value < 0.5f ? ChestM : AnkleL;
                             else
-                                reg = UnityEngine.Random.value < 0.5f ? WristL : WristR;
-                            var mb = reg >= 0 && reg < d.Bodies.Length ? d.Bodies[reg] : null;
+                                muscle = UnityEngine.Random.value < 0.5f ? WristL : WristR;
+                            var mb = muscle >= 0 && muscle < d.Bodies.Length ? d.Bodies[muscle] : null;
                             if (mb != null)
                             {
                                 // The wrists at indices 12 and 15 get 0.3 of the force, the legs
                                 // 0.35, and everything else 0.6.
-                                float scale = (reg == WristL || reg == WristR) ? 0.3f : (reg == AnkleL || reg == AnkleR) ? 0.35f : 0.6f;
+                                float scale = (muscle == WristL || muscle == WristR) ? 0.3f : (muscle == AnkleL || muscle == AnkleR) ? 0.35f : 0.6f;
                                 float ang = UnityEngine.Random.Range(0f, 6.2831855f);
                                 // The direction is a random horizontal angle with an upward part
                                 // of 0.2 to 0.6, and it is normalized before use, so each push
@@ -673,7 +673,7 @@ namespace EuphoriaLite
             if (Hangs.Count > 0)
             {
                 Finished.Clear();
-                float drec = 1f / Mathf.Max(0.05f, MuscleRecoverSeconds.Value);
+                float recoverRate = 1f / Mathf.Max(0.05f, MuscleRecoverSeconds.Value);
                 foreach (var kv in Hangs)
                 {
                     var hg = kv.Value;
@@ -693,37 +693,37 @@ namespace EuphoriaLite
                         // the hand is pinned at the touch point
                         Pull(hg.Hand, hg.Point, 8f);
                         // soften the held arm and drop its mapping
-                        int[] am = hg.Left ? ArmMusclesL : ArmMusclesR;
+                        int[] arm = hg.Left ? ArmMusclesL : ArmMusclesR;
                         // The held arm keeps 0.9 of its muscle strength but only 0.05 of its
                         // mapping, so it follows the pin rather than the animation.
-                        foreach (int i in am) ScaleMuscle(hg.Pm, i, 0.9f, 12f, 12f);
+                        foreach (int i in arm) ScaleMuscle(hg.Pm, i, 0.9f, 12f, 12f);
 
-                        foreach (int i in am) ScaleMapWeight(hg.Pm, i, 0.05f, 12f, 12f);
+                        foreach (int i in arm) ScaleMapWeight(hg.Pm, i, 0.05f, 12f, 12f);
                         foreach (int i in TorsoMuscles) ScaleMuscle(hg.Pm, i, 0.35f, 12f, 6f);
                         // hold up the chest and hips
-                        Rigidbody cH = hg.Bodies[ChestM];
-                        if (cH != null) cH.AddForce(Vector3.up * 14f, ForceMode.Acceleration);
-                        Rigidbody pH = hg.Bodies[RootM];
-                        if (pH != null) pH.AddForce(Vector3.up * 12f, ForceMode.Acceleration);
+                        Rigidbody chest = hg.Bodies[ChestM];
+                        if (chest != null) chest.AddForce(Vector3.up * 14f, ForceMode.Acceleration);
+                        Rigidbody hips = hg.Bodies[RootM];
+                        if (hips != null) hips.AddForce(Vector3.up * 12f, ForceMode.Acceleration);
                         // pull chest and hips below the held point, kept above the feet
                         try
                         {
                             float floorY = -999f;
-                            Rigidbody bL = hg.Bodies[AnkleL], bR = hg.Bodies[AnkleR];
-                            if (bL != null && bR != null) floorY = Mathf.Min(bL.position.y, bR.position.y);
-                            Vector3 kL = hg.Point + Vector3.down * 0.5f;
-                            Vector3 kR = hg.Point + Vector3.down * 1f;
+                            Rigidbody footL = hg.Bodies[AnkleL], footR = hg.Bodies[AnkleR];
+                            if (footL != null && footR != null) floorY = Mathf.Min(footL.position.y, footR.position.y);
+                            Vector3 chestTarget = hg.Point + Vector3.down * 0.5f;
+                            Vector3 hipsTarget = hg.Point + Vector3.down * 1f;
                             // The chest target sits 0.5 m below the held point and the hips target
                             // 1 m below it, but each is kept above the feet by at least 0.5 m and
                             // 0.25 m. The -999 sentinel skips this clamp when there is no foot
                             // body.
-                            if (floorY > -900f) { kL.y = Mathf.Max(kL.y, floorY + 0.5f); kR.y = Mathf.Max(kR.y, floorY + 0.25f); }
-                            if (cH != null) Pull(cH, kL, 1.5f);
-                            if (pH != null) Pull(pH, kR, 1.5f);
+                            if (floorY > -900f) { chestTarget.y = Mathf.Max(chestTarget.y, floorY + 0.5f); hipsTarget.y = Mathf.Max(hipsTarget.y, floorY + 0.25f); }
+                            if (chest != null) Pull(chest, chestTarget, 1.5f);
+                            if (hips != null) Pull(hips, hipsTarget, 1.5f);
                         }
                         catch { }
-                        foreach (int i in LegMusclesL) ScaleMuscle(hg.Pm, i, 0.2f, drec, 6f);
-                        foreach (int i in LegMusclesR) ScaleMuscle(hg.Pm, i, 0.2f, drec, 6f);
+                        foreach (int i in LegMusclesL) ScaleMuscle(hg.Pm, i, 0.2f, recoverRate, 6f);
+                        foreach (int i in LegMusclesR) ScaleMuscle(hg.Pm, i, 0.2f, recoverRate, 6f);
                     }
                     catch { }
                 }

@@ -320,8 +320,8 @@ public partial class EuphoriaLiteMod : MelonMod
                 // Downed entries are never pruned here, so the map is wiped once it grows past 64
                 // to keep it bounded across scene changes.
                 if (DownedMap.Count > 64) DownedMap.Clear();
-                bool glockHeld = false;
-                try { glockHeld = RagdollOnHit.RagdollApi.SetGetupDisabled(pm, true); } catch { }
+                bool getupLocked = false;
+                try { getupLocked = RagdollOnHit.RagdollApi.SetGetupDisabled(pm, true); } catch { }
                 bool clutchFall = lastStand;
                 var dn = new Downed { Pm = pm, Health = info.Health, Bodies = bodies, Until = now + fallSec,
                                       NextWrithe = now + UnityEngine.Random.Range(0.15f, 0.3f), Landed = false,
@@ -341,7 +341,7 @@ public partial class EuphoriaLiteMod : MelonMod
                 // only because CarryRolls read it above.
                 DownedMap[key] = dn;
                 Thaws.Remove(key);
-                if (_balanceLogs < 15) { _balanceLogs++; MelonLogger.Msg($"Downed: getup lock {(glockHeld ? "HELD" : "FAILED")} for {fallSec:F0}s"); }
+                if (_balanceLogs < 15) { _balanceLogs++; MelonLogger.Msg($"Downed: getup lock {(getupLocked ? "HELD" : "FAILED")} for {fallSec:F0}s"); }
             }
             // An existing clutch is only lengthened, never shortened, to cover the whole fall.
             if (Clutches.TryGetValue(key, out var active)) { ExtendClutch(active, now + fallSec); }
@@ -437,8 +437,8 @@ public partial class EuphoriaLiteMod : MelonMod
         {
             if (!pm.isAlive || pm.isKilling) return;
             if (RagdollOnHit.RagdollApi.IsExcluded(pm)) return;
-            var m0 = pm.muscles;
-            if (m0 == null || m0.Length != MuscleCount) return;
+            var muscles = pm.muscles;
+            if (muscles == null || muscles.Length != MuscleCount) return;
         }
         catch { return; }
         // A downed NPC can't grab until its down window ends, and an NPC that already has a hang
@@ -459,15 +459,15 @@ public partial class EuphoriaLiteMod : MelonMod
 
         // A surface whose normal is more than half vertical counts as floor or ceiling, so only
         // wall-like faces can be grabbed.
-        try { var npArr = t.Normal; var npM2 = npArr.magnitude; if (npM2 > 0.001f && Mathf.Abs(npArr.y / npM2) > 0.5f) { if (_hangRejectLogs < 6) { _hangRejectLogs++; MelonLogger.Msg($"Hang reject npc={key:X8}: floor normal (ny={npArr.y/npM2:F2})"); } return; } } catch { }
+        try { var normal = t.Normal; var normalLength = normal.magnitude; if (normalLength > 0.001f && Mathf.Abs(normal.y / normalLength) > 0.5f) { if (_hangRejectLogs < 6) { _hangRejectLogs++; MelonLogger.Msg($"Hang reject npc={key:X8}: floor normal (ny={normal.y/normalLength:F2})"); } return; } } catch { }
         bool falling = false;
         Stagger fs = null;
-        float hvy = 0f;
-        try { hvy = hips.velocity.y; } catch { }
+        float hipsVy = 0f;
+        try { hipsVy = hips.velocity.y; } catch { }
         try { Staggers.TryGetValue(key, out fs); } catch { }
         // A bracing stagger needs only half the downward speed to count as falling.
-        try { falling = fs != null && fs.Bracing ? (hvy < -0.5f) : (hvy < -1.0f); } catch { }
-        if (!falling) { if (_hangRejectLogs < 6) { _hangRejectLogs++; MelonLogger.Msg($"Hang reject npc={key:X8}: not falling (vy={hvy:F1})"); } return; }
+        try { falling = fs != null && fs.Bracing ? (hipsVy < -0.5f) : (hipsVy < -1.0f); } catch { }
+        if (!falling) { if (_hangRejectLogs < 6) { _hangRejectLogs++; MelonLogger.Msg($"Hang reject npc={key:X8}: not falling (vy={hipsVy:F1})"); } return; }
 
         try
         {
@@ -485,7 +485,7 @@ public partial class EuphoriaLiteMod : MelonMod
         catch { return; }
 
         // Re-arm: the same NPC can't grab again within 20s.
-        try { if (GrabbedAt.Count > 64) GrabbedAt.Clear(); float ga = -100f; if (GrabbedAt.TryGetValue(key, out ga) && (now - ga) < 20f) return; } catch { }
+        try { if (GrabbedAt.Count > 64) GrabbedAt.Clear(); float lastGrab = -100f; if (GrabbedAt.TryGetValue(key, out lastGrab) && (now - lastGrab) < 20f) return; } catch { }
         // GRAB: any running stagger ends the instant the hand latches.
         try { if (fs != null) { GiveBackStun(fs); Staggers.Remove(key); } } catch { }
         // Hangs is wiped whole past 64 entries.
@@ -493,10 +493,10 @@ public partial class EuphoriaLiteMod : MelonMod
         bool left = !(t.MuscleIndex == WristR);
         // Aim 6cm OUT along the face normal so the hand sits at the grip,
         // never inside the surface.
-        Vector3 hp = t.Point;
+        Vector3 grip = t.Point;
         // If the normal is zero the offset is skipped and the raw contact point is used.
-        try { hp = t.Point + t.Normal.normalized * 0.06f; } catch { }
-        Hangs[key] = new Hang { Pm = pm, Bodies = bodies, Hand = hand, Left = left, Point = hp, Until = now + hangSec };
+        try { grip = t.Point + t.Normal.normalized * 0.06f; } catch { }
+        Hangs[key] = new Hang { Pm = pm, Bodies = bodies, Hand = hand, Left = left, Point = grip, Until = now + hangSec };
         try { GrabbedAt[key] = now; } catch { }
         // Hold locomotion, navigation and mapping for the hang window.
         try { RagdollOnHit.RagdollApi.HoldLoco(pm, hangSec + 0.5f); RagdollOnHit.RagdollApi.HoldNav(pm, hangSec + 0.5f); RagdollOnHit.RagdollApi.HoldLiteLoco(pm, hangSec + 0.5f); RagdollOnHit.RagdollApi.HoldMapping(pm, hangSec + 0.6f, StaggerMapping.Value); }

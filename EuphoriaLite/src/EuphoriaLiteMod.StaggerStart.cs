@@ -53,8 +53,8 @@ public partial class EuphoriaLiteMod : MelonMod
             s.Region = info.Region;
             s.HitMuscle = info.MuscleIndex;
             // Only the shove factor is needed here; the other weights are read again inside Kick.
-            KickProfile(s.HitMuscle, s.Region, out _, out _, out _, out float sm);
-            s.ShoveMul = sm;
+            KickProfile(s.HitMuscle, s.Region, out _, out _, out _, out float shoveMul);
+            s.ShoveMul = shoveMul;
             if (pellet)
             {
                 s.ShoveMul *= 0.5f; // pellet shove, gentler
@@ -161,22 +161,22 @@ public partial class EuphoriaLiteMod : MelonMod
             try { RagdollApi.SetGetupDisabled(pm, true); } catch { /* not available, nothing needed */ }
             try
             {
-                float now0 = UnityEngine.Time.time;
+                float now = UnityEngine.Time.time;
                 // The instance ID is also the key of the Clutches table, so an existing clutch is
                 // found even when the puppet object itself is not compared.
-                int puppetId0 = pm.GetInstanceID(); // ID, not the object: no engine null lookups
-                if (Clutches.TryGetValue(puppetId0, out Clutch c0))
+                int puppetId = pm.GetInstanceID(); // ID, not the object: no engine null lookups
+                if (Clutches.TryGetValue(puppetId, out Clutch c0))
                 {
-                    ExtendClutch(c0, now0 + FallSeconds.Value);
+                    ExtendClutch(c0, now + FallSeconds.Value);
                 }
                 else if (Enabled.Value && info.Body != null)
                 {
                     // StartClutch is asked to create the entry; the lookup after it only lengthens
                     // the clutch when one was actually made, to last at least as long as the fall.
                     StartClutch(info, true);
-                    if (Clutches.TryGetValue(puppetId0, out Clutch c1))
+                    if (Clutches.TryGetValue(puppetId, out Clutch c1))
                     {
-                        c1.Until = Mathf.Max(c1.Until, now0 + FallSeconds.Value);
+                        c1.Until = Mathf.Max(c1.Until, now + FallSeconds.Value);
                     }
                 }
             }
@@ -242,11 +242,11 @@ public partial class EuphoriaLiteMod : MelonMod
         try
         {
             float mass = 0f;
-            foreach (Rigidbody bod in s.Bodies)
+            foreach (Rigidbody body in s.Bodies)
             {
-                if (bod != null)
+                if (body != null)
                 {
-                    mass += bod.mass;
+                    mass += body.mass;
                 }
             }
 
@@ -284,12 +284,12 @@ public partial class EuphoriaLiteMod : MelonMod
         {
             // Through-walking NPCs keep their animation; otherwise the speed is stored first so it
             // can be given back when the stagger ends.
-            Animator animEv = pm.targetAnimator;
-            if (animEv != null && !WalkThrough.Value)
+            Animator anim = pm.targetAnimator;
+            if (anim != null && !WalkThrough.Value)
             {
-                s.TargetAnim = animEv;
-                s.TargetSpeed = CaptureAnimSpeed(animEv);
-                animEv.speed = 0f;
+                s.TargetAnim = anim;
+                s.TargetSpeed = CaptureAnimSpeed(anim);
+                anim.speed = 0f;
             }
         }
         catch
@@ -309,12 +309,12 @@ public partial class EuphoriaLiteMod : MelonMod
         // and the next hit both find it.
         Staggers[id] = s;
         // a pending thaw hands its target speed over to the stagger
-        if (Thaws.TryGetValue(id, out AnimThaw th))
+        if (Thaws.TryGetValue(id, out AnimThaw thaw))
         {
             // A pending thaw means the animator is still slowed from an earlier reaction, so its
             // target speed replaces the captured one. A target of 0.01 or less is read as 1, so
             // the animator cannot be left frozen.
-            s.TargetSpeed = th.To > 0.01f ? th.To : 1f;
+            s.TargetSpeed = thaw.To > 0.01f ? thaw.To : 1f;
             Thaws.Remove(id);
         }
 
@@ -630,16 +630,16 @@ public partial class EuphoriaLiteMod : MelonMod
                 hb.angularVelocity *= 0.55f;
             }
 
-            Rigidbody cb = s.Bodies[ChestM];
-            if (cb != null)
+            Rigidbody chestBody = s.Bodies[ChestM];
+            if (chestBody != null)
             {
-                cb.angularVelocity *= 0.55f;
+                chestBody.angularVelocity *= 0.55f;
             }
 
-            Rigidbody hd = s.Bodies[HeadM];
-            if (hd != null)
+            Rigidbody headBody = s.Bodies[HeadM];
+            if (headBody != null)
             {
-                hd.angularVelocity *= 0.7f;
+                headBody.angularVelocity *= 0.7f;
             }
         }
         catch { }
@@ -664,9 +664,9 @@ public partial class EuphoriaLiteMod : MelonMod
                 if (puppetId != 0)
                 {
                     // per part weighting of the scheduled force, relative to the configured kicks
-                    float hipsLabel = HipsKick.Value > 0.01f ? hips / HipsKick.Value : hipsM;
-                    float chestLabel = ChestKick.Value > 0.01f ? chest / ChestKick.Value : chestM;
-                    float headLabel = HeadKick.Value > 0.01f ? head / HeadKick.Value : headM;
+                    float hipsWeight = HipsKick.Value > 0.01f ? hips / HipsKick.Value : hipsM;
+                    float chestWeight = ChestKick.Value > 0.01f ? chest / ChestKick.Value : chestM;
+                    float headWeight = HeadKick.Value > 0.01f ? head / HeadKick.Value : headM;
 
                     if (UnSnapRatio.Value > 0f)
                     {
@@ -681,8 +681,8 @@ public partial class EuphoriaLiteMod : MelonMod
                         UnSnaps[puppetId] = new UnSnap {
                             Dir = -s.Dir, // the snap returns against the kick
                             Due = UnityEngine.Time.time + Mathf.Max(0f, UnSnapInterval.Value),
-                            ChestM = chestLabel, HeadM = headLabel, HipsM = hipsLabel,
-                            K = kick
+                            ChestM = chestWeight, HeadM = headWeight, HipsM = hipsWeight,
+                            Kick = kick
                         };
                     }
 
@@ -698,8 +698,8 @@ public partial class EuphoriaLiteMod : MelonMod
                             Dir = -s.Dir,
                             Due = UnityEngine.Time.time + Mathf.Max(0f, CounterDelay.Value),
                             ChestM = 0f, HeadM = 0f,
-                            HipsM = hipsLabel,
-                            K = kick
+                            HipsM = hipsWeight,
+                            Kick = kick
                         };
                     }
                 }

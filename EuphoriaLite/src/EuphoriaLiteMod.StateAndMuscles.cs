@@ -141,7 +141,7 @@ namespace EuphoriaLite
             public Vector3 Dir;
             public float Due;
             public float ChestM, HeadM, HipsM;
-            public float K;
+            public float Kick;
         }
 
         private sealed class AnimThaw
@@ -433,19 +433,19 @@ namespace EuphoriaLite
             if (elbow == null) return;
             try
             {
-                Vector3 dir0 = target - elbow.position;
-                float len0 = dir0.magnitude;
+                Vector3 toTarget = target - elbow.position;
+                float len = toTarget.magnitude;
                 // The elbow is left alone when it is within 5 cm of the target or beyond 1.2 m of
                 // it.
-                if (len0 < 0.05f || len0 > 1.2f) return;
-                Vector3 dir = dir0 / (len0 + 0.001f);
+                if (len < 0.05f || len > 1.2f) return;
+                Vector3 dir = toTarget / (len + 0.001f);
                 float along = Vector3.Dot(elbow.velocity, dir);
-                float desired = Mathf.Clamp(len0 * 6f, 0.4f, 6f);
+                float desired = Mathf.Clamp(len * 6f, 0.4f, 6f);
                 if (along > desired)
                     elbow.AddForce(-dir * (along - desired) * 10f, ForceMode.Acceleration);
                 // The elbow gets 30% of the hand's pull with the same 0.5 m fade-in. Example:
                 // ClutchAcceleration 40 at full distance gives 12 m/s².
-                float force = ClutchAcceleration.Value * mul * 0.3f * Mathf.Clamp01(len0 / 0.5f);
+                float force = ClutchAcceleration.Value * mul * 0.3f * Mathf.Clamp01(len / 0.5f);
                 elbow.AddForce(dir * force, ForceMode.Acceleration);
             }
             catch { }
@@ -654,8 +654,8 @@ namespace EuphoriaLite
                         if (_propLogs < 4 && idx == ChestM && !float.IsNaN(s.LastSet[idx]) && s.Target[idx] < 0.99f)
                         {
                             _propLogs++;
-                            float rd = (float)m.props.muscleWeight;
-                            MelonLogger.Msg($"Muscle strength check (chest): set {s.LastSet[idx]:F2} last frame, reads {rd:F2} now -> {(Mathf.Abs(rd - s.LastSet[idx]) < 0.02f ? "the game leaves it alone" : "THE GAME OVERWRITES IT")}");
+                            float read = (float)m.props.muscleWeight;
+                            MelonLogger.Msg($"Muscle strength check (chest): set {s.LastSet[idx]:F2} last frame, reads {read:F2} now -> {(Mathf.Abs(read - s.LastSet[idx]) < 0.02f ? "the game leaves it alone" : "THE GAME OVERWRITES IT")}");
                         }
                         float tgt = s.Target[idx];
                         // Lowering uses the Down speed and raising uses the Up speed. Example:
@@ -674,8 +674,8 @@ namespace EuphoriaLite
                         if (_mapLogs < 4 && idx == 1 && !float.IsNaN(s.LastSetMap[idx]) && s.TargetMap[idx] < 0.99f)
                         {
                             _mapLogs++;
-                            float rm = (float)m.props.mappingWeight;
-                            MelonLogger.Msg($"Muscle mapping check (leg): set {s.LastSetMap[idx]:F2} last frame, reads {rm:F2} now -> {(Mathf.Abs(rm - s.LastSetMap[idx]) < 0.02f ? "the game leaves it alone" : "THE GAME OVERWRITES IT")}");
+                            float readMap = (float)m.props.mappingWeight;
+                            MelonLogger.Msg($"Muscle mapping check (leg): set {s.LastSetMap[idx]:F2} last frame, reads {readMap:F2} now -> {(Mathf.Abs(readMap - s.LastSetMap[idx]) < 0.02f ? "the game leaves it alone" : "THE GAME OVERWRITES IT")}");
                         }
                         float tg = s.TargetMap[idx];
                         float spm = tg < s.FactorMap[idx] ? s.Down[idx] : s.Up[idx];

@@ -179,20 +179,20 @@ namespace EuphoriaLite
             {
                 try
                 {
-                    int id2 = 0;
-                    try { id2 = s.Pm.GetInstanceID(); } catch { }
+                    int id = 0;
+                    try { id = s.Pm.GetInstanceID(); } catch { }
                     // A stored speed of 0.01 or below counts as unset and restores to normal
                     // speed, 1.
                     float to = s.TargetSpeed > 0.01f ? s.TargetSpeed : 1f;
                     // With a valid instance id, the speed is handed to the Thaws table with a
                     // one-second window instead of being restored at once. Without one, it is
                     // restored directly.
-                    if (id2 != 0)
+                    if (id != 0)
                     {
                         // The table is wiped rather than trimmed once it holds more than 64
                         // entries, which bounds its size.
                         if (Thaws.Count > 64) Thaws.Clear();
-                        Thaws[id2] = new AnimThaw { Anim = s.TargetAnim,
+                        Thaws[id] = new AnimThaw { Anim = s.TargetAnim,
                             To = to, Until = Time.time + 1.0f };
                     }
                     else

@@ -245,33 +245,33 @@ namespace EuphoriaLite
         }
 
         // capture the animator's CURRENT .speed. Clamped >0.01 so a near-zero read falls back to 1.
-        static float CaptureAnimSpeed(UnityEngine.Animator ta)
+        static float CaptureAnimSpeed(UnityEngine.Animator anim)
         {
             // Speeds of 0.01 or below, including a frozen 0, are read as 1, so a capture taken
             // during a freeze never stores the frozen speed.
-            try { float v = ta.speed; return v > 0.01f ? v : 1f; } catch { return 1f; }
+            try { float v = anim.speed; return v > 0.01f ? v : 1f; } catch { return 1f; }
         }
 
         // SCALAR ONLY -- restore the stored .speed.
-        static void RestoreAnimSpeed(UnityEngine.Animator ta, float stored)
+        static void RestoreAnimSpeed(UnityEngine.Animator anim, float stored)
         {
             // The same floor applies here: a stored value of 0 or a negative value restores to 1
             // rather than freezing the animator. A null animator is skipped.
-            try { if (ta != null) ta.speed = stored > 0.01f ? stored : 1f; } catch { }
+            try { if (anim != null) anim.speed = stored > 0.01f ? stored : 1f; } catch { }
         }
 
         // Thaw target speed: the recorded thaw target, else the stagger base, else the current speed.
-        static float DownedAnimSpeed(int id, float staggerBase, UnityEngine.Animator ta)
+        static float DownedAnimSpeed(int id, float staggerBase, UnityEngine.Animator anim)
         {
             try
             {
                 // A recorded thaw target wins only when it is above 0.01; a zero target falls
                 // through to the stagger base.
-                AnimThaw p; if (Thaws.TryGetValue(id, out p) && p.To > 0.01f) return p.To;
+                AnimThaw thaw; if (Thaws.TryGetValue(id, out thaw) && thaw.To > 0.01f) return thaw.To;
                 if (staggerBase > 0.01f) return staggerBase;
                 // When neither a thaw target nor a stagger base is above 0.01, the current speed
                 // is used, which still passes through the 0.01 floor.
-                return CaptureAnimSpeed(ta);
+                return CaptureAnimSpeed(anim);
             }
             catch { return 1f; }
         }

@@ -301,7 +301,7 @@ namespace RagdollOnHit
                     _envLogs = _extLogs;
                     string pmName = "?";
                     try { pmName = pm != null ? pm.name + "#" + pm.GetInstanceID().ToString("X8") : "?"; } catch { pmName = "?"; }
-                    MelonLogger.Msg($"[env-hit {_extLogs}/{maxLogs}] npc={pmName} muscle={idx} rel={relStr} other={other} self={(selfHit ? "yes" : "NO")}{(isPlayer ? " +PLAYER" : "")} excluded={BoolStr(pm)}");
+                    MelonLogger.Msg($"[env-hit {_extLogs}/{maxLogs}] npc={pmName} muscle={idx} rel={relStr} other={other} self={(selfHit ? "yes" : "NO")}{(isPlayer ? " +PLAYER" : "")} excluded={ExcludedText(pm)}");
                 }
 
                 if (!selfHit && !isPlayer)
@@ -322,13 +322,13 @@ namespace RagdollOnHit
                             bool haveContact = false;
                             // A hand touch is forwarded only with a real contact point. A trigger
                             // callback or a contact-less collision raises nothing.
-                            if (__0 is Collision cll0 && cll0.contactCount > 0)
+                            if (__0 is Collision collision && collision.contactCount > 0)
                             {
                                 try
                                 {
-                                    var cp0 = cll0.GetContact(0);
-                                    point = cp0.point;
-                                    normal = cp0.normal;
+                                    var contact = collision.GetContact(0);
+                                    point = contact.point;
+                                    normal = contact.normal;
                                     haveContact = true;
                                 }
                                 catch { }
@@ -408,10 +408,10 @@ namespace RagdollOnHit
                 catch { return; }
                 if (root == null) return;
                 // must be falling
-                bool projected = false;
+                bool falling = false;
                 // Hands are probed only while the root body falls faster than 1 m/s downward.
-                try { projected = root.velocity.y < -1.0f; } catch { return; }
-                if (!projected) return;
+                try { falling = root.velocity.y < -1.0f; } catch { return; }
+                if (!falling) return;
 
                 var hands = new Rigidbody[] { lh, rh };
                 for (int hi = 0; hi < 2; hi++)
@@ -793,7 +793,7 @@ namespace RagdollOnHit
             }
         }
 
-        static string BoolStr(PuppetMaster pm)
+        static string ExcludedText(PuppetMaster pm)
         {
             try { return RagdollApi.IsExcluded(pm) ? "yes" : "no"; }
             catch { return "?"; }
@@ -895,7 +895,7 @@ namespace RagdollOnHit
                     catch { name = kv.Key.ToString("X8"); }
                     MuscleRegion region = MuscleRegion.Unknown;
                     try { region = RagdollApi.RegionOf(i); } catch { }
-                    MelonLogger.Msg($"[env-spike {_spikeLogs}/{maxLogs}] npc={name} muscle={i}({region}) dV={dv:F1}m/s {before:F1}->{after:F1} pos={Fmt(rb.position)} near=[{near}] excluded={BoolStr(tr.Pm)}");
+                    MelonLogger.Msg($"[env-spike {_spikeLogs}/{maxLogs}] npc={name} muscle={i}({region}) dV={dv:F1}m/s {before:F1}->{after:F1} pos={Fmt(rb.position)} near=[{near}] excluded={ExcludedText(tr.Pm)}");
                     break;
                 }
             }

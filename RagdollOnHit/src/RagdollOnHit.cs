@@ -394,19 +394,19 @@ namespace RagdollOnHit
             // The puppet's own getup switch first.
             try
             {
-                bool _v;
+                bool puppetDisabled;
                 // The value is read back after writing, and success is reported only when the read
                 // matches. A set that reports success without sticking falls through to the
                 // per-behaviour fallbacks instead of returning true.
                 if (Reflect.TrySetBool(pm, "getupDisabled", disabled)
-                    && Reflect.TryGet(pm, "getupDisabled", out _v) && _v == disabled)
+                    && Reflect.TryGet(pm, "getupDisabled", out puppetDisabled) && puppetDisabled == disabled)
                     return true;
                 // Fallback: every behaviour of the puppet.
                 try {
-                    var brs = pm.behaviours;
-                    if (brs != null)
+                    var behaviours = pm.behaviours;
+                    if (behaviours != null)
                     {
-                        foreach (var behRaw in brs)
+                        foreach (var behRaw in behaviours)
                         {
                             if (behRaw == null) continue;
                             // Cast to the RUNTIME type: a base-typed proxy
@@ -417,25 +417,25 @@ namespace RagdollOnHit
                             // is.
                             try { host = Reflect.ResolveRuntimeType(behRaw, out resolved); } catch { }
                             object beh = host ?? behRaw;
-                            bool vSt;
+                            bool behaviourDisabled;
                             // Each candidate field is tried in turn on each behaviour, and the
                             // first one whose read-back matches ends the search. canGetUp is
                             // written inverted, so disabled=true writes false and expects false
                             // back.
                             if (Reflect.TrySetBool(beh, "getupDisabled", disabled)
-                                && Reflect.TryGet(beh, "getupDisabled", out vSt)
-                                && vSt == disabled) return true;
+                                && Reflect.TryGet(beh, "getupDisabled", out behaviourDisabled)
+                                && behaviourDisabled == disabled) return true;
                             if (Reflect.TrySetBool(beh, "getUpDisabled", disabled)
-                                && Reflect.TryGet(beh, "getUpDisabled", out vSt)
-                                && vSt == disabled) return true;
-                            bool vCan;
+                                && Reflect.TryGet(beh, "getUpDisabled", out behaviourDisabled)
+                                && behaviourDisabled == disabled) return true;
+                            bool canGetUp;
                             if (Reflect.TrySetBool(beh, "canGetUp", !disabled)
-                                && Reflect.TryGet(beh, "canGetUp", out vCan)
-                                && vCan == !disabled) return true;
-                            bool vBat;
+                                && Reflect.TryGet(beh, "canGetUp", out canGetUp)
+                                && canGetUp == !disabled) return true;
+                            bool blockAiTick;
                             if (Reflect.TrySetBool(beh, "_blockAiTick", disabled)
-                                && Reflect.TryGet(beh, "_blockAiTick", out vBat)
-                                && vBat == disabled) return true;
+                                && Reflect.TryGet(beh, "_blockAiTick", out blockAiTick)
+                                && blockAiTick == disabled) return true;
                         }
                     }
                 } catch { }
@@ -453,30 +453,30 @@ namespace RagdollOnHit
                     var diag = new System.Collections.Generic.List<string>();
                     try
                     {
-                        var brs2 = pm.behaviours;
-                        if (brs2 != null)
+                        var behaviours = pm.behaviours;
+                        if (behaviours != null)
                         {
-                            foreach (var bRaw in brs2)
+                            foreach (var bRaw in behaviours)
                             {
                                 if (bRaw == null) continue;
-                                object rt = null;
-                                string line = "?";
-                                try { rt = Reflect.ResolveRuntimeType(bRaw, out line); } catch { }
-                                object host = rt ?? bRaw;
+                                object runtime = null;
+                                string typeName = "?";
+                                try { runtime = Reflect.ResolveRuntimeType(bRaw, out typeName); } catch { }
+                                object host = runtime ?? bRaw;
                                 var props = new System.Collections.Generic.List<string>();
                                 // getUpWhileResting is only read for the log and is never written
                                 // above. A property that cannot be read is logged as "=?".
-                                foreach (var pn in new[] { "canGetUp", "getupDisabled", "getUpDisabled",
+                                foreach (var member in new[] { "canGetUp", "getupDisabled", "getUpDisabled",
                                                            "_blockAiTick", "getUpWhileResting" })
                                 {
                                     try {
                                         bool v;
-                                        if (Reflect.TryGet(host, pn, out v))
-                                            props.Add(pn + "=" + v);
-                                        else props.Add(pn + "=?");
-                                    } catch { props.Add(pn + "=?"); }
+                                        if (Reflect.TryGet(host, member, out v))
+                                            props.Add(member + "=" + v);
+                                        else props.Add(member + "=?");
+                                    } catch { props.Add(member + "=?"); }
                                 }
-                                diag.Add("[" + line + "]: " + string.Join(",", props));
+                                diag.Add("[" + typeName + "]: " + string.Join(",", props));
                             }
                         }
                     } catch { }
