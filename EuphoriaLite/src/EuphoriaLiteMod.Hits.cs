@@ -202,7 +202,7 @@ public partial class EuphoriaLiteMod : MelonMod
         // each.
         if (now - last < 0.12f)
         {
-            b.WindowCount = b.WindowCount + 1;
+            b.WindowCount++;
             impulse *= 0.30f;
             if (b.WindowCount >= 3) burst = true;
         }
@@ -322,10 +322,9 @@ public partial class EuphoriaLiteMod : MelonMod
                 if (DownedMap.Count > 64) DownedMap.Clear();
                 bool getupLocked = false;
                 try { getupLocked = RagdollOnHit.RagdollApi.SetGetupDisabled(pm, true); } catch { }
-                bool clutchFall = lastStand;
                 var dn = new Downed { Pm = pm, Health = info.Health, Bodies = bodies, Until = now + fallSec,
                                       NextWrithe = now + UnityEngine.Random.Range(0.15f, 0.3f), Landed = false,
-                                      LastStand = clutchFall,
+                                      LastStand = lastStand,
                                       Rolls = CarryRolls(key),  // carried over from an earlier down
                                       Region = info.Region,
                                       NextStir = now + UnityEngine.Random.Range(2f, 3f) };

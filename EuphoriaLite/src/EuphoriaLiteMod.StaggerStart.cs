@@ -100,8 +100,7 @@ public partial class EuphoriaLiteMod : MelonMod
             Kick(s); // the new kick from this hit
             if (!s.Env)
             {
-                FlingArms(pm,
-                    StaggerArmFling.Value); // short extra push for the follow up hit (skipped for environment impacts)
+                FlingArms(pm, StaggerArmFling.Value); // short extra push for the follow up hit (skipped for environment impacts)
             }
 
             // Every hold lasts the stagger time plus 0.6 s, matching the holds taken when the
@@ -110,20 +109,8 @@ public partial class EuphoriaLiteMod : MelonMod
             if (!WalkThrough.Value)
             {
                 RagdollApi.HoldLimp(pm, s.Health, StaggerWeight.Value, StaggerSeconds.Value + 0.6f);
-            }
-
-            if (!WalkThrough.Value)
-            {
                 RagdollApi.HoldLoco(pm, StaggerSeconds.Value + 0.6f);
-            }
-
-            if (!WalkThrough.Value)
-            {
                 RagdollApi.HoldNav(pm, StaggerSeconds.Value + 0.6f);
-            }
-
-            if (!WalkThrough.Value)
-            {
                 RagdollApi.HoldLiteLoco(pm, StaggerSeconds.Value + 0.6f);
             }
 
@@ -150,11 +137,7 @@ public partial class EuphoriaLiteMod : MelonMod
         // for FallSeconds instead of staggering, and no Stagger entry is made.
         if (hips.position.y - lowest < 0.45f)
         {
-            RagdollApi
-                .KnockDown(pm,
-                    info.Health,
-                    FallSeconds
-                        .Value);
+            RagdollApi.KnockDown(pm, info.Health, FallSeconds.Value);
             RagdollApi.HoldLoco(pm, FallSeconds.Value);
             RagdollApi.HoldNav(pm, FallSeconds.Value);
             RagdollApi.HoldLiteLoco(pm, FallSeconds.Value);
@@ -262,20 +245,8 @@ public partial class EuphoriaLiteMod : MelonMod
         if (!WalkThrough.Value)
         {
             RagdollApi.HoldLoco(pm, StaggerSeconds.Value + 0.6f);
-        }
-
-        if (!WalkThrough.Value)
-        {
             RagdollApi.HoldNav(pm, StaggerSeconds.Value + 0.6f);
-        }
-
-        if (!WalkThrough.Value)
-        {
             RagdollApi.HoldLiteLoco(pm, StaggerSeconds.Value + 0.6f);
-        }
-
-        if (!WalkThrough.Value)
-        {
             RagdollApi.HoldLimp(pm, info.Health, StaggerWeight.Value, StaggerSeconds.Value + 0.6f);
         }
 
@@ -362,8 +333,7 @@ public partial class EuphoriaLiteMod : MelonMod
                 }
             }
 
-            MelonLogger
-                .Msg($"Stagger started: upper body limp, legs strong. direction vs 'away from you' = {away:F2} (want about +1)");
+            MelonLogger.Msg($"Stagger started: upper body limp, legs strong. direction vs 'away from you' = {away:F2} (want about +1)");
         }
     }
 
@@ -648,8 +618,7 @@ public partial class EuphoriaLiteMod : MelonMod
         if (_styleLogs < 12)
         {
             _styleLogs++;
-            MelonLogger
-                .Msg($"Stagger style: kick x{kick:F2}, spin {s.Spin:F2}, gun {s.GunName} x{s.GunMul:F2}, adv={AdvanceForce.Value:F1}");
+            MelonLogger.Msg($"Stagger style: kick x{kick:F2}, spin {s.Spin:F2}, gun {s.GunName} x{s.GunMul:F2}, adv={AdvanceForce.Value:F1}");
         }
 
         // delayed un-snap and counter: each kick also schedules a delayed force against the

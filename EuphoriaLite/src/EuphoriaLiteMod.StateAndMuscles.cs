@@ -654,7 +654,7 @@ namespace EuphoriaLite
                         if (_propLogs < 4 && idx == ChestM && !float.IsNaN(s.LastSet[idx]) && s.Target[idx] < 0.99f)
                         {
                             _propLogs++;
-                            float read = (float)m.props.muscleWeight;
+                            float read = m.props.muscleWeight;
                             MelonLogger.Msg($"Muscle strength check (chest): set {s.LastSet[idx]:F2} last frame, reads {read:F2} now -> {(Mathf.Abs(read - s.LastSet[idx]) < 0.02f ? "the game leaves it alone" : "THE GAME OVERWRITES IT")}");
                         }
                         float tgt = s.Target[idx];
@@ -674,7 +674,7 @@ namespace EuphoriaLite
                         if (_mapLogs < 4 && idx == 1 && !float.IsNaN(s.LastSetMap[idx]) && s.TargetMap[idx] < 0.99f)
                         {
                             _mapLogs++;
-                            float readMap = (float)m.props.mappingWeight;
+                            float readMap = m.props.mappingWeight;
                             MelonLogger.Msg($"Muscle mapping check (leg): set {s.LastSetMap[idx]:F2} last frame, reads {readMap:F2} now -> {(Mathf.Abs(readMap - s.LastSetMap[idx]) < 0.02f ? "the game leaves it alone" : "THE GAME OVERWRITES IT")}");
                         }
                         float tg = s.TargetMap[idx];

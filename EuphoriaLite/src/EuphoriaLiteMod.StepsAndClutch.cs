@@ -311,8 +311,6 @@ namespace EuphoriaLite
         private static void StartClutch(NpcHitInfo info, bool force = false)
         {
             if (info.Body == null) return;
-            bool hasLeft = true;
-            bool hasRight = true;
             // A forced clutch skips the head chance below.
             bool useHands = force || info.ForceClutch;
             // chest, back, and pelvis are the decisive core shots. the head
@@ -409,28 +407,21 @@ namespace EuphoriaLite
                     if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.right;
                 }
                 catch { }
-                float holdSeconds = MeleeSharp(info.AttackType) || MeleeAxe(info.AttackType)
-                    ? SharpClutchSeconds.Value
-                    : IsMelee(info.AttackType)
-                        && HeavyClutchDamage.Value > 0f && info.Damage >= HeavyClutchDamage.Value
-                    ? SharpClutchSeconds.Value
-                    : ClutchSeconds.Value;
                 var c = new Clutch
                 {
                     Pm = pm,
                     Health = info.Health,
                     Target = info.Body,
-                    LeftHand = hasLeft ? BodyOf(pm, WristL) : null,
-                    RightHand = hasRight ? BodyOf(pm, WristR) : null,
-                    LeftElbow = hasLeft ? BodyOf(pm, 11) : null,
-                    RightElbow = hasRight ? BodyOf(pm, 14) : null,
+                    LeftHand = BodyOf(pm, WristL),
+                    RightHand = BodyOf(pm, WristR),
+                    LeftElbow = BodyOf(pm, 11),
+                    RightElbow = BodyOf(pm, 14),
                     HeadBody = BodyOf(pm, HeadM),
                     OffsetL = -fwd.normalized * 0.05f,
                     OffsetR = fwd.normalized * 0.05f,
                     StartedAt = now,
                     DelayUntil = now + Mathf.Max(0f, ClutchDelay.Value),
-                    Until = now + Mathf.Max(0f, ClutchDelay.Value)
-                        + Mathf.Max(holdSeconds, MinStaggerSeconds.Value + 0.2f),
+                    Until = clutchUntil,
                     // a zero tier shot keeps a near-neutral hand hold. any
                     // real shot keeps the looser travel
                     Loosen = info.Tier == HitTier.Zero ? 0.5f : ArmLooseness.Value
@@ -452,8 +443,7 @@ namespace EuphoriaLite
                 // the AI can hand the puppet mapping back over the hand
                 // writes while they are being applied; claim it for the
                 // clutch plus the stagger so the posture stays readable
-                RagdollApi.HoldMapping(pm,
-                    c.Until - now + 0.3f);
+                RagdollApi.HoldMapping(pm, c.Until - now + 0.3f);
                 // Only the first clutch is logged.
                 if (!_loggedClutch)
                 {
