@@ -328,8 +328,8 @@ public partial class EuphoriaLiteMod : MelonMod
                                       Rolls = CarryRolls(key),  // carried over from an earlier down
                                       Region = info.Region,
                                       NextStir = now + UnityEngine.Random.Range(2f, 3f) };
-                // CRAWLER: keep the mapping Animator so the downed body can
-                // ride it while down.
+                // Keep the target animator: it stays frozen while down and gets its
+                // speed back when the getup is allowed.
                 try
                 {
                     var an = pm.targetAnimator;

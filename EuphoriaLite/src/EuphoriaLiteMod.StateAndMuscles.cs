@@ -58,7 +58,7 @@ namespace EuphoriaLite
         private sealed class Hang
         {
             public PuppetMaster Pm;
-            public Rigidbody[] Bodies;      // tracked bodies - death has to count ALL of them
+            public Rigidbody[] Bodies;      // every muscle body, indexed by muscle
             public Rigidbody Hand;
             public bool Left;
             public Vector3 Point;
@@ -67,8 +67,8 @@ namespace EuphoriaLite
 
         private sealed class BalanceState
         {
-            public float Loss;          // how far this NPC is off balance, accumulated from ranged hits
-            public int WindowCount;     // how many windows of this banked loss have struck so far
+            public float Loss;          // how far this NPC is off balance, accumulated from hits
+            public int WindowCount;     // hits in the current volley window
             public float LastTime = -100f;
             public float LastWindowEnd = -100f;
         }
@@ -78,32 +78,32 @@ namespace EuphoriaLite
         {
             public PuppetMaster Pm;
             public SubBehaviourHealth Health;
-            public Animator TargetAnim; // BoneLib's mocap animator; disabled briefly to settle the visual pose
+            public Animator TargetAnim; // the puppet's target animator; frozen at the hit, then eased back
             public Rigidbody[] Bodies;
             public Rigidbody Hips;
             public Rigidbody FootL, FootR; // lowest feet, braked on each step so they can't skate on the hit force
             public Vector3 Dir;
             public float StartedAt, HipsY0, V0, PeakDv;
             public float BornAt;
-            public int Steps;         // successful steps taken during this one stagger
-            public float Spin;              // push direction: -1 right, +1 left
+            public int Steps;         // catch-steps taken during this one stagger (-2 marks a knee crouch)
+            public float Spin;              // turn at the impact, from LeverSpin (-2..2)
             public float SpinUntil;
             public float WhiplashUntil;
             public Vector3 WoundPos;        // where it hurts, read before the ragdoll settles
             public float HeadLookUntil;
             public bool HasWound;
             public bool Bracing;
-            public MuscleRegion Region;         // archived at hit time, a shot arm can still grab later
+            public MuscleRegion Region;         // region of the latest hit
             public int HitMuscle;
             public bool Pellet;
             public bool Melee;
             public bool Sharp;
-            public bool Env;                    // floor/wall contact
+            public bool Env;                    // an environment impact (a prop hit)
             public float LastDSeg;
             public float LastDrop;
-            public Vector3 StartPos;        // hips position at hit - any real fall bleeds forward off here
+            public Vector3 StartPos;        // hips position at the hit, for the travel readout
             public float MassScale = 1f;
-            public float OrigArmL, OrigArmR; // mass split so a shot arm swings freer, restored on release
+            public float OrigArmL, OrigArmR; // arm stun levels at the hit, given back at the end
             public bool Swinging;
             public bool SwingLeft;
             public Vector3 SwingTarget;
@@ -117,8 +117,8 @@ namespace EuphoriaLite
             public float KickMul = 1f, StepForceMul = 1f, StepLiftMul = 1f, ShoveMul = 1f;
             public float TargetSpeed = 1f;
             public float BalancedSince = -1f;
-            public float GunMul = 1f;   // actual beat-point multiplier that enlarged this hit, for the readout
-            public string GunName = "?"; //  and the beat band it's attributed to
+            public float GunMul = 1f;   // gun category multiplier of this hit, for the readout
+            public string GunName = "?"; // and the gun, melee or env label it's attributed to
         }
         private static readonly Dictionary<int, Stagger> Staggers = new Dictionary<int, Stagger>();
         private static readonly Dictionary<int, UnSnap> UnSnaps = new Dictionary<int, UnSnap>();
@@ -127,7 +127,7 @@ namespace EuphoriaLite
         private static readonly Dictionary<int, bool> LastStandRolls = new Dictionary<int, bool>();
 
         private static readonly Dictionary<int, NpcWatch> KnownNpcs = new Dictionary<int, NpcWatch>();
-        private static readonly Dictionary<int, Vector2> WatchUp = new Dictionary<int, Vector2>(); // npc id -> when they hit the floor, for "Up:" readouts
+        private static readonly Dictionary<int, Vector2> WatchUp = new Dictionary<int, Vector2>(); // npc id -> hips height and time when the getup began, for "Up:" readouts
         private static readonly Dictionary<int, AnimThaw> Thaws = new Dictionary<int, AnimThaw>();
 
         private sealed class NpcWatch
@@ -323,10 +323,8 @@ namespace EuphoriaLite
             }
         }
 
-        // A limb that wins a grab or a problem-solve would otherwise be hurled by the hit velocity,
-        // the collar, or the downward fling - the same mechanism the stagger already runs for arms.
-        // Clamped here rather than only in each grip function, because the other two sit in the
-        // fixed update and the downward fling in both of them
+        // Caps one body's speed at HandSpeedCap, so no pull, kick or fling can hurl a hand and
+        // stretch its joints.
         private static void CapOne(Rigidbody rb, float cap2, float cap)
         {
             if (rb == null) return;
@@ -424,10 +422,8 @@ namespace EuphoriaLite
             catch { }
         }
 
-        // The swinging limb reaches for where the haul is carrying the shape rather than for the prop's
-        // current point, and its force fades in rather than arriving all at once - a full-strength pull
-        // on a rig that's also being wound up into a fling is part of what made this read as the rig
-        // fighting the animation instead of going limp into the haul
+        // Pulls an elbow after its hand, more weakly than Pull and fading in over the last 0.5 m,
+        // so the arm follows the hand instead of fighting it.
         private static void PullHalf(Rigidbody elbow, Vector3 target, float mul = 1f)
         {
             if (elbow == null) return;
@@ -484,12 +480,8 @@ namespace EuphoriaLite
             s.Down[idx] = downSpeed;
         }
 
-        // Mapping weight is the spring's STIFFNESS - the thing that holds a muscle bound to its bone
-        // in the article's terms. Only ever set BELOW 1 for the single loosest limb (a falling body's
-        // swinging arm, torn off from the body it was holding) - never above, because per the game's
-        // own tooltips mapping weight is how LOUD a muscle pulls back toward its resting pose, and
-        // raising it would make the shot arm fight its own fling harder. Lowering it does the opposite:
-        // the arm carries more of its motion as mass rather than as springback correction.
+        // Mapping weight is how strongly a muscle follows the animated pose; lowering it lets the body
+        // carry its motion as mass rather than springing back to the pose.
         private static void ScaleMapWeight(PuppetMaster pm, int idx, float factor, float upSpeed, float downSpeed)
         {
             int id = pm.GetInstanceID();
@@ -511,8 +503,7 @@ namespace EuphoriaLite
             s.Down[idx] = downSpeed;
         }
 
-        // Mapping-only counterpart to Release - the arm that fought hardest on the runs was the one set to
-        // 0.15 MAPPING when it found no real wrist to anchor to, not the MuscleWeight-only floats
+        // Mapping-only counterpart to ReleaseMuscle.
         private static void ReleaseMapWeight(PuppetMaster pm, int idx)
         {
             if (pm == null) return;
@@ -594,12 +585,9 @@ namespace EuphoriaLite
                 ReleaseMuscle(s.Pm, idx);
         }
 
-        // How hard one foot's planted grip holds back against the floor. A hit that specifically dropped
-        // THIS leg (the game's own per-muscle reaction, recorded at hit time) keeps that leg nearly
-        // slack so it gives under the body's weight like a dropped limb rather than standing firm - the
-        // other leg gets the same treatment for the stronger of the two signals, not a uniform squeeze.
-        // Every step taken also shaves the hold back slightly, floored so an extended stagger still
-        // reads as a source of drag rather than losing the effect entirely
+        // How hard one foot's planted grip holds back against the floor. The leg that was hit holds
+        // at 0.6, so it gives under the body's weight; the other holds fully. Every step taken also
+        // shaves the hold back slightly, floored so an extended stagger still drags.
         private static float StanceGrip(Stagger s, bool stanceIsLeft)
         {
             float g;

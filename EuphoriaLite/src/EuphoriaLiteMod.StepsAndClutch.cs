@@ -44,9 +44,9 @@ namespace EuphoriaLite
                     Vector2 sideAxis = side.normalized;
                     float dl = Vector2.Dot(fl - mid, sideAxis);
                     float dr = Vector2.Dot(fr - mid, sideAxis);
-                    // when the foe came from the foot's own side the leg has
+                    // when the hit came from the foot's own side the leg has
                     // to cross behind the other one to get under, which is
-                    // the trip listed in the notes. sidestep into clear air
+                    // how a stagger trips. sidestep into clear air
                     // instead. deep outside stays a cross since the planted
                     // foot is behind the balance there and stepping back is right
                     if (dSeg > FallDistance.Value * 0.6f)

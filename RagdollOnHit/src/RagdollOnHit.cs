@@ -495,7 +495,7 @@ namespace RagdollOnHit
         }
 
 
-        // --- env_object: hand-muscle touch ------
+        // Hand-muscle touch: an object pressing against a hand muscle.
         public static event Action<EnvHandTouch> OnEnvHandTouch;
 
         internal static void RaiseHandTouch(EnvHandTouch touch)
