@@ -18,7 +18,7 @@ namespace Tests
         static bool Locked(PuppetMaster pm) => !Puppet(pm).canGetUp;
 
         [Fact]
-        public void E1_LoadMigratesSettingsSubscribesAndUnloadUndoesIt()
+        public void LoadMigratesSettingsSubscribesAndUnloadUndoesIt()
         {
             string saved = File.ReadAllText(PrefsPath);
             Assert.Contains("CfgVersion = 63", saved);
@@ -43,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E2_SceneLoadClearsNpcStateAndTheMenuToggleSwitchesAllThree()
+        public void SceneLoadClearsNpcStateAndTheMenuToggleSwitchesAllThree()
         {
             var old = Scene();
             Hit(old, 9, 3.5f);
@@ -68,7 +68,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E3_ClutchPullsBothHandsToTheWoundAfterTheDelay()
+        public void ClutchPullsBothHandsToTheWoundAfterTheDelay()
         {
             var pm = Scene();
             using (Set("BalanceEnabled", false))
@@ -116,7 +116,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E4_LightBluntJabSnapsTheUpperBodyWithoutAClutch()
+        public void LightBluntJabSnapsTheUpperBodyWithoutAClutch()
         {
             var pm = Scene();
             Hit(pm, 8, 1f, "Blunt", null);
@@ -170,7 +170,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E5_StaggerKicksTheHipsAwayAndEndsOnItsOwn()
+        public void StaggerKicksTheHipsAwayAndEndsOnItsOwn()
         {
             var pm = Scene();
             Hit(pm, 8, 2f);
@@ -225,7 +225,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E6_FallKnocksDownWithTheGetupLockedThenAllowsIt()
+        public void FallKnocksDownWithTheGetupLockedThenAllowsIt()
         {
             var pm = Scene();
             Hit(pm, 9, 3.5f);
@@ -262,7 +262,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E7_LastStandRollsOnceAndExtendsTheFloorClutchUpToMaxRolls()
+        public void LastStandRollsOnceAndExtendsTheFloorClutchUpToMaxRolls()
         {
             Scene(null);
             using var _ = Set("LastStandChance", 1f);
@@ -324,7 +324,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E8_DeathArchesGivesTheScalesBackAndSetsTheDeathMuscle()
+        public void DeathArchesGivesTheScalesBackAndSetsTheDeathMuscle()
         {
             var pm = Scene();
             using var _ = Set("RagdollOnHit", "DeathMuscle", 0.25f);
@@ -350,7 +350,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E9_FallingHandTouchingAWallGrabsAndHangs()
+        public void FallingHandTouchingAWallGrabsAndHangs()
         {
             var pm = Hanging(out var wall);
             Assert.False(pm.GetComponent<Locomotion>().enabled);
@@ -382,7 +382,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E10_PassiveBraceOnAFallWithNoHitThenTheUpWatch()
+        public void PassiveBraceOnAFallWithNoHitThenTheUpWatch()
         {
             var pm = Scene();
             Hit(pm, 8, 0f);
@@ -397,7 +397,7 @@ namespace Tests
         }
 
         [Fact]
-        public void E11_DisabledSkipsReactionsButHandlesDeathAndMeleeSwitchSkipsMelee()
+        public void DisabledSkipsReactionsButHandlesDeathAndMeleeSwitchSkipsMelee()
         {
             Scene(null);
             using var _ = Set("RagdollOnHit", "DeathMuscle", 0.25f);

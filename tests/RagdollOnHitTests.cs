@@ -15,7 +15,7 @@ namespace Tests
     public class RagdollOnHitTests
     {
         [Fact]
-        public void R1_LoadCreatesSettingsMigratesOldEnvDefaultsAndPatchesTheBroadcaster()
+        public void LoadCreatesSettingsMigratesOldEnvDefaultsAndPatchesTheBroadcaster()
         {
             Assert.NotNull(MelonLoader.MelonPreferences.GetCategory("RagdollOnHit"));
             Assert.Contains("[env] patched MuscleCollisionBroadcaster.OnCollisionEnter", LoadLog);
@@ -28,7 +28,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R2_GunHitRaisesOneNpcHitInfoToEverySubscriber()
+        public void GunHitRaisesOneNpcHitInfoToEverySubscriber()
         {
             var pm = Scene();
             Action<NpcHitInfo> thrower = _ => throw new InvalidOperationException("boom");
@@ -64,7 +64,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R3_AutoKnockdownDownsOnMediumHitsAndGetsUpAfter()
+        public void AutoKnockdownDownsOnMediumHitsAndGetsUpAfter()
         {
             var pm = Scene();
             RagdollApi.AutoKnockdown = true;
@@ -105,7 +105,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R4_PropImpactsCollectForAWindowAndFireOneEnvHit()
+        public void PropImpactsCollectForAWindowAndFireOneEnvHit()
         {
             var pm = Scene();
             using var hits = new Hits();
@@ -158,7 +158,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R5_VelocitySpikesAreLoggedWithNearbyNamesCooldownAndCap()
+        public void VelocitySpikesAreLoggedWithNearbyNamesCooldownAndCap()
         {
             Scene(null);
             GameWorld.Wall("Pillar", new Vector3(0.8f, 1f, 3f), new Vector3(0.2f, 2f, 0.2f));
@@ -180,7 +180,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R6_HandContactsAndFallingHandsNearWallsRaiseHandTouches()
+        public void HandContactsAndFallingHandsNearWallsRaiseHandTouches()
         {
             Scene(null);
             GameWorld.Wall("Ledge", new Vector3(0.78f, 1.45f, 3.25f), new Vector3(0.4f, 1f, 0.2f));
@@ -208,7 +208,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R7_ForceApiHoldsActOnThePuppetAndEnd()
+        public void ForceApiHoldsActOnThePuppetAndEnd()
         {
             var pm = Scene();
             var h = Health(pm);
@@ -262,7 +262,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R8_HealthAndStunReadAndWriteTheGameFields()
+        public void HealthAndStunReadAndWriteTheGameFields()
         {
             var pm = Scene();
             var h = Health(pm);
@@ -300,7 +300,7 @@ namespace Tests
         }
 
         [Fact]
-        public void R9_BodyGateRegionsAndEnvImpactNames()
+        public void BodyGateRegionsAndEnvImpactNames()
         {
             Scene(null);
             var omni = Spawn("Omni_T pose Rig UK");

@@ -525,7 +525,7 @@ namespace RagdollOnHit
             // Weights depend only on the muscle index. They multiply relative speed into the score
             // that breaks ties between hits within 0.75 m/s.
             if (idx == 9 || idx == 16) return 3.0f;
-            if (idx == 7 || idx == 8 || idx == 0) return 2.0f;
+            if (idx == 7 || idx == 8 || idx == RootMuscle) return 2.0f;
             return 1.0f;
         }
 
