@@ -592,12 +592,12 @@ public partial class EuphoriaLiteMod : MelonMod
         // angular damping after the kick: hips and chest keep 55%, head 70%, arms untouched
         try
         {
-            Rigidbody hb = s.Bodies[RootM];
-            if (hb != null)
+            Rigidbody hipsBody = s.Bodies[RootM];
+            if (hipsBody != null)
             {
                 // Cuts the spin left after the torque burst, so the turn settles instead of
                 // building up over repeated hits.
-                hb.angularVelocity *= 0.55f;
+                hipsBody.angularVelocity *= 0.55f;
             }
 
             Rigidbody chestBody = s.Bodies[ChestM];
